@@ -1,0 +1,5 @@
+public class EmployeePerformance
+{
+    public string EmployeeName { get; set; }
+    public decimal TotalProfit { get; set; }
+}
