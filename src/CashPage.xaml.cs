@@ -21,8 +21,8 @@ namespace RenviRio
         /// Static, so every CashPage instance shares one list, and a reload from any instance
         /// replaces it for all.
         /// </summary>
-        public static List<Transaction> Transactions => transactions;
-        private static List<Transaction> transactions = new List<Transaction>();
+        public static List<Models.Transaction> Transactions => transactions;
+        private static List<Models.Transaction> transactions = new List<Models.Transaction>();
         private DateTime selectedDate = DateTime.Today;
 
         /// <summary>
@@ -124,7 +124,7 @@ namespace RenviRio
                     return;
                 }
 
-                var transaction = new Transaction
+                var transaction = new Models.Transaction
                 {
                     Date = selectedDate,
                     Time = DateTime.Now.TimeOfDay,

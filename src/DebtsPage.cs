@@ -202,8 +202,8 @@ namespace RenviRio
 
                 lock (_cacheLock)
                 {
-                    // Organisations are merged into the same list, with their account number
-                    // stored in Phone so that one filter works for both kinds.
+                    // Organisations are merged into the same list, with their phone stored in
+                    // Phone so that one filter works for both kinds.
                     _clientsCache = clientTask.Result.Concat(orgTask.Result).ToList();
                     // The list is sorted by Phone, so the combo box order does not depend on which
                     // query finished first.
@@ -253,7 +253,7 @@ namespace RenviRio
             using (var connection = new SqliteConnection(App.ConnectionString))
             {
                 await connection.OpenAsync(cancellationToken);
-                string query = "SELECT AccountNumber, Name FROM Organizations";
+                string query = "SELECT Phone, Name FROM Organizations";
                 using (var command = connection.CreateCommand())
                 {
                     command.CommandText = query;
@@ -262,12 +262,12 @@ namespace RenviRio
                         while (await reader.ReadAsync(cancellationToken))
                         {
                             cancellationToken.ThrowIfCancellationRequested();
-                            string accountNumber = reader.IsDBNull(0) ? "" : reader.GetString(0);
+                            string phone = reader.IsDBNull(0) ? "" : reader.GetString(0);
                             string name = reader.IsDBNull(1) ? "" : reader.GetString(1);
-                            // Rows with no account number are skipped, for the same reason.
-                            if (!string.IsNullOrEmpty(accountNumber))
+                            // Rows with no phone are skipped, for the same reason.
+                            if (!string.IsNullOrEmpty(phone))
                             {
-                                orgs.Add(new ClientInfo { Phone = accountNumber, Name = name, IsOrganization = true });
+                                orgs.Add(new ClientInfo { Phone = phone, Name = name, IsOrganization = true });
                             }
                         }
                     }

@@ -173,7 +173,7 @@ namespace RenviRio
 
                     string query = @"
                 SELECT store_name, beneficiary, beneficiary_bank, iik, kbe, bik, 
-                       payment_purpose_code, iin_bin, director, accountant 
+                       payment_purpose_code, iin_bin, director, accountant, nds 
                 FROM ShopRequisites 
                 WHERE id = 1";
 
@@ -194,6 +194,8 @@ namespace RenviRio
                                 _shopRequisites["iin_bin"] = reader.IsDBNull(7) ? "" : reader.GetString(7);
                                 _shopRequisites["director"] = reader.IsDBNull(8) ? "" : reader.GetString(8);
                                 _shopRequisites["accountant"] = reader.IsDBNull(9) ? "" : reader.GetString(9);
+                                // Stored as a number; written back as text in the current culture, which the VAT columns parse.
+                                _shopRequisites["nds"] = reader.IsDBNull(10) ? "" : reader.GetDecimal(10).ToString();
                             }
                         }
                     }
@@ -322,6 +324,7 @@ namespace RenviRio
 
                             // Ед. изм. (T:V) — берём из кэша (подставит ТОЛЬКО то, что есть в Stock)
                             string unit = unitCache.GetValueOrDefault(article, "шт.");
+                            if (string.IsNullOrWhiteSpace(unit)) unit = "шт.";
                             worksheet.Range($"T{row}:V{row}").Merge();
                             worksheet.Cell($"T{row}").Value = unit;
                             worksheet.Cell($"T{row}").Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
@@ -494,23 +497,16 @@ namespace RenviRio
 
                 // Особый случай: "одна тысяча", "две тысячи", "три тысячи"
                 string hundredPart;
-                // Thousands is feminine, so 1 and 2 need "одна" and "две"; compound values such as
-                // 21 or 22 still come out masculine from NumberToTextShort.
-                if (thousands == 1)
+                // Thousands is feminine, so a count ending in 1 or 2 (but not 11 or 12) needs
+                // "одна" and "две", as in "двадцать одна".
+                hundredPart = NumberToTextShort(thousands);
+                if (thousands % 10 == 1 && thousands % 100 != 11)
                 {
-                    hundredPart = "одна";
+                    hundredPart = hundredPart[..^"один".Length] + "одна";
                 }
-                else if (thousands == 2)
+                else if (thousands % 10 == 2 && thousands % 100 != 12)
                 {
-                    hundredPart = "две";
-                }
-                else if (thousands == 3 || thousands == 4)
-                {
-                    hundredPart = NumberToTextShort(thousands);
-                }
-                else
-                {
-                    hundredPart = NumberToTextShort(thousands);
+                    hundredPart = hundredPart[..^"два".Length] + "две";
                 }
 
                 result += hundredPart;

@@ -529,7 +529,7 @@ namespace RenviRio
                 // stored state. The cash page reloads only when it is the current content of the
                 // main window.
                 await _salesPage.RefreshDataAsync();
-                var cashPage = (Application.Current.MainWindow as MainWindow)?.Content as CashPage;
+                var cashPage = (Application.Current.MainWindow as MainWindow)?.MainContent.Content as CashPage;
                 if (cashPage != null)
                 {
                     await cashPage.LoadTransactionsAsync();

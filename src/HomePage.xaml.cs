@@ -1094,6 +1094,13 @@ namespace RenviRio
                             while (await reader.ReadAsync())
                             {
                                 string article = reader.GetString(4);
+                                decimal purchasePrice = 0m;
+                                decimal salePrice = 0m;
+                                // Prices are ru-RU text, parsed as Sell_Click does.
+                                if (!reader.IsDBNull(7))
+                                    decimal.TryParse(reader.GetString(7).Replace(".", ","), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.GetCultureInfo("ru-RU"), out purchasePrice);
+                                if (!reader.IsDBNull(8))
+                                    decimal.TryParse(reader.GetString(8).Replace(".", ","), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.GetCultureInfo("ru-RU"), out salePrice);
                                 // A later row with the same Property6 overwrites an earlier one,
                                 // so only the last stock row per article is used.
                                 stockData[article] = (
@@ -1103,8 +1110,8 @@ namespace RenviRio
                                     reader.IsDBNull(3) ? "" : reader.GetString(3),
                                     reader.IsDBNull(5) ? "" : reader.GetString(5),
                                     reader.IsDBNull(6) ? "" : reader.GetString(6),
-                                    reader.IsDBNull(7) ? 0m : reader.GetDecimal(7),
-                                    reader.IsDBNull(8) ? 0m : (reader.GetDecimal(8) / 100m)
+                                    purchasePrice,
+                                    salePrice
                                 );
                             }
                         }
@@ -1817,6 +1824,13 @@ namespace RenviRio
                         while (await reader.ReadAsync())
                         {
                             string article = reader.GetString(4);
+                            decimal purchasePrice = 0m;
+                            decimal salePrice = 0m;
+                            // Prices are ru-RU text, parsed as Sell_Click does.
+                            if (!reader.IsDBNull(7))
+                                decimal.TryParse(reader.GetString(7).Replace(".", ","), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.GetCultureInfo("ru-RU"), out purchasePrice);
+                            if (!reader.IsDBNull(8))
+                                decimal.TryParse(reader.GetString(8).Replace(".", ","), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.GetCultureInfo("ru-RU"), out salePrice);
                             stockData[article] = (
                                 reader.IsDBNull(0) ? 0 : reader.GetInt32(0),
                                 reader.IsDBNull(1) ? "Неизвестный товар" : reader.GetString(1),
@@ -1824,8 +1838,8 @@ namespace RenviRio
                                 reader.IsDBNull(3) ? "" : reader.GetString(3),
                                 reader.IsDBNull(5) ? "" : reader.GetString(5),
                                 reader.IsDBNull(6) ? "" : reader.GetString(6),
-                                reader.IsDBNull(7) ? 0m : reader.GetDecimal(7),
-                                reader.IsDBNull(8) ? 0m : reader.GetDecimal(8)
+                                purchasePrice,
+                                salePrice
                             );
                         }
                     }
@@ -2087,6 +2101,8 @@ namespace RenviRio
                 // Opens even when loading the details failed, in which case an empty list is
                 // shown.
                 new PreorderDetailsWindow(summary, details).ShowDialog();
+                // A completed preorder is deleted in the window, so the list is reloaded.
+                await LoadPreordersAsync();
             }
         }
 

@@ -231,14 +231,13 @@ namespace RenviRio
             {
                 long thousands = amountInt / 1000;
                 string thousandsText;
-                // Thousands are feminine in Russian, so the feminine forms replace "один" and
-                // "два" when the thousands count is exactly 1 or 2.
-                if (thousands == 1)
-                    thousandsText = "одна";
-                else if (thousands == 2)
-                    thousandsText = "две";
-                else
-                    thousandsText = NumberToTextUnderThousand(thousands);
+                // Thousands are feminine in Russian, so the feminine forms replace the last "один"
+                // and "два" whenever the count ends in 1 or 2 (but not 11 or 12).
+                thousandsText = NumberToTextUnderThousand(thousands);
+                if (thousands % 10 == 1 && thousands % 100 != 11)
+                    thousandsText = thousandsText[..^"один".Length] + "одна";
+                else if (thousands % 10 == 2 && thousands % 100 != 12)
+                    thousandsText = thousandsText[..^"два".Length] + "две";
                 result += $"{thousandsText} ";
                 if (thousands % 10 == 1 && thousands % 100 != 11)
                     result += "тысяча ";

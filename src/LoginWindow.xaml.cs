@@ -53,6 +53,7 @@ namespace RenviRio
                 {
                     MainWindow mainWindow = new MainWindow(username);
                     mainWindow.Show();
+                    Application.Current.MainWindow = mainWindow;
                     this.Close();
                 }
                 else

@@ -219,7 +219,7 @@ namespace RenviRio
                 WHERE {dateCondition}
                   AND Type = 'Расходы'
                   AND NOT (Description LIKE '%Возврат%' AND Description NOT LIKE '%обмене%')
-                  AND NOT Description LIKE '%Возврат денег при обмене%'
+                  AND NOT Description LIKE '%Возврат при обмене%'
                   AND Description IS NOT NULL
                   AND Description != ''
                 GROUP BY Description

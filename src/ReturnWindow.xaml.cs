@@ -283,7 +283,7 @@ namespace RenviRio
                 await _salesPage.RefreshDataAsync();
                 // The cash view is reloaded only when it is the main window's current content.
                 // Otherwise it loads fresh data the next time it is shown.
-                if (System.Windows.Application.Current.MainWindow is MainWindow mainWindow && mainWindow.Content is CashPage cashPage)
+                if (System.Windows.Application.Current.MainWindow is MainWindow mainWindow && mainWindow.MainContent.Content is CashPage cashPage)
                 {
                     await cashPage.LoadTransactionsAsync();
                 }

@@ -171,6 +171,8 @@ namespace RenviRio
 
         private async Task InitializeAsync()
         {
+            // The cache is cleared each time the page opens, so clients added elsewhere show up.
+            ClearClientsCache();
             await LoadClientsAsync();
         }
 
@@ -258,7 +260,7 @@ namespace RenviRio
                             }
                         }
 
-                        var orgQuery = "SELECT AccountNumber, Name FROM Organizations";
+                        var orgQuery = "SELECT Phone, Name FROM Organizations";
                         using (var command = connection.CreateCommand())
                         {
                             command.CommandText = orgQuery;
@@ -267,16 +269,17 @@ namespace RenviRio
                             while (await reader.ReadAsync(cancellationToken))
                             {
                                 cancellationToken.ThrowIfCancellationRequested();
-                                var account = reader.IsDBNull(0) ? "" : reader.GetString(0);
+                                var phone = reader.IsDBNull(0) ? "" : reader.GetString(0);
                                 var name = reader.IsDBNull(1) ? "" : reader.GetString(1);
 
-                                // Organisations are stored in the same list with their account
-                                // number in Phone, so the combo box shows both kinds side by side.
-                                if (!string.IsNullOrEmpty(account))
+                                // Organisations are stored in the same list with their phone, as
+                                // the home page writes it to the sales, so the combo box shows
+                                // both kinds side by side.
+                                if (!string.IsNullOrEmpty(phone))
                                 {
                                     tempClients.Add(new ClientInfo
                                     {
-                                        Phone = account,
+                                        Phone = phone,
                                         Name = name,
                                         IsOrganization = true
                                     });

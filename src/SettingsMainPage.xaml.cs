@@ -6,7 +6,7 @@ public partial class SettingsMainPage : UserControl
 {
     public SettingsMainPage()
     {
-        // Loads the markup's empty Grid as this control's content.
+        // Loads the tabs of the three settings pages.
         InitializeComponent();
     }
 }

@@ -97,6 +97,7 @@ namespace RenviRio
         private async void StockPage_Loaded(object sender, RoutedEventArgs e)
         {
             // Для простоты, данные будут загружаться при выборе первой вкладки или через кнопки пагинации
+            await LoadPriceSettings();
         }
 
         private async Task LoadPriceSettings()
@@ -337,7 +338,9 @@ namespace RenviRio
                         var rows = worksheet.RowsUsed().ToList();
 
                         // Загружаем существующие товары в память один раз
+                        // Rows that share name and article keep the first one.
                         var existingItemsDict = (await Database.GetAllStockRowsAsync(category))
+                            .DistinctBy(row => (row.Property2 ?? string.Empty, row.Property6 ?? string.Empty))
                             .ToDictionary(
                                 row => (row.Property2 ?? string.Empty, row.Property6 ?? string.Empty), // Ключ: (Товар, Артикул)
                                 row => (row.Id, decimal.TryParse(row.Property1, out var q) ? q : 0m)     // Значение: (Id, Количество)

@@ -212,11 +212,16 @@ namespace RenviRio
                 while (await reader.ReadAsync(cancellationToken))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
+                    // Prices are ru-RU text, parsed as the home page's sale does; an empty or
+                    // unreadable price stays 0.
+                    decimal unitPrice = 0;
+                    if (!reader.IsDBNull(2))
+                        decimal.TryParse(reader.GetString(2).Replace(".", ","), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.GetCultureInfo("ru-RU"), out unitPrice);
                     var product = new Product
                     {
                         Article = reader.IsDBNull(0) ? string.Empty : reader.GetString(0),
                         ProductName = reader.IsDBNull(1) ? string.Empty : reader.GetString(1),
-                        UnitPrice = reader.IsDBNull(2) ? 0 : reader.GetDecimal(2),
+                        UnitPrice = unitPrice,
                         IsSelected = false
                     };
                     _products.Add(product);
@@ -863,8 +868,8 @@ namespace RenviRio
         }
 
         /// <summary>
-        /// Copies the chosen supplier's contract number into the order. This is skipped while
-        /// viewing, so opening an order read-only never rewrites its stored contract.
+        /// Copies the chosen supplier's name and contract number into the order. This is skipped
+        /// while viewing, so opening an order read-only never rewrites its stored contract.
         /// </summary>
         private void SupplierComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -872,6 +877,7 @@ namespace RenviRio
             {
                 if (sender is ComboBox comboBox && comboBox.SelectedItem is Supplier selectedSupplier && !IsViewingOnly)
                 {
+                    CurrentOrder.SupplierName = selectedSupplier.Name;
                     CurrentOrder.ContractNumber = selectedSupplier.ContractNumber ?? string.Empty;
                     OnPropertyChanged(nameof(CurrentOrder));
                 }

@@ -93,15 +93,108 @@ namespace RenviRio.Models
                     await command.ExecuteNonQueryAsync();
                 }
 
-                // Начальный пользователь admin
+                // Начальный пользователь admin (пароль хранится как хеш BCrypt, его проверяет UserRepository)
                 var insertInitialUserCommand = @"
                     INSERT OR IGNORE INTO Users (Username, PasswordHash, Role) VALUES ($Username, $PasswordHash, $Role);";
                 using (var command = connection.CreateCommand())
                 {
                     command.CommandText = insertInitialUserCommand;
                     command.Parameters.AddWithValue("$Username", "admin");
-                    command.Parameters.AddWithValue("$PasswordHash", "1234");
+                    command.Parameters.AddWithValue("$PasswordHash", BCrypt.Net.BCrypt.HashPassword("1234"));
                     command.Parameters.AddWithValue("$Role", "Admin");
+                    await command.ExecuteNonQueryAsync();
+                }
+
+                // Продажи, долги, касса, клиенты, предзаказы, реквизиты, заявки поставщикам, лицензия
+                var createOtherTablesCommand = @"
+                    CREATE TABLE IF NOT EXISTS Sales (
+                        SaleID INTEGER PRIMARY KEY,
+                        SalesN INTEGER, Client TEXT, SaleDate TEXT, SaleTime TEXT, Status TEXT,
+                        Article TEXT, Product TEXT, Size TEXT, Manufacturer TEXT, Color TEXT, Unit TEXT,
+                        Quantity INTEGER, Price REAL, DiscountPercent REAL, Markdown REAL, Markup REAL,
+                        TotalAmount REAL, PurchasePrice REAL, Margin REAL, Profit REAL,
+                        SaleMonth INTEGER, SaleYear INTEGER, User TEXT, DeliveryAddress TEXT,
+                        ClientName TEXT, ClientPhoneNumber TEXT
+                    );
+                    CREATE TABLE IF NOT EXISTS Debts (
+                        Id INTEGER PRIMARY KEY,
+                        SalesN INTEGER, Client TEXT, SaleDate TEXT, SaleTime TEXT, Status TEXT,
+                        Article TEXT, Product TEXT, Size TEXT, Manufacturer TEXT, Color TEXT, Unit TEXT,
+                        Quantity INTEGER, Price REAL, DiscountPercent REAL, Markdown REAL, Markup REAL,
+                        TotalAmount REAL, PurchasePrice REAL, Margin REAL, Profit REAL,
+                        SaleMonth INTEGER, SaleYear INTEGER, User TEXT, DeliveryAddress TEXT,
+                        ClientName TEXT, ClientPhoneNumber TEXT
+                    );
+                    CREATE TABLE IF NOT EXISTS CostItems (
+                        Id INTEGER PRIMARY KEY,
+                        Name TEXT NOT NULL UNIQUE
+                    );
+                    CREATE TABLE IF NOT EXISTS Transactions (
+                        Id INTEGER PRIMARY KEY,
+                        Date TEXT, Time TEXT, Article TEXT, Description TEXT,
+                        Quantity INTEGER, Discount REAL, Price REAL, Total REAL, Type TEXT,
+                        CostItemId INTEGER
+                    );
+                    CREATE TABLE IF NOT EXISTS Notes (
+                        Id INTEGER PRIMARY KEY,
+                        Text TEXT NOT NULL,
+                        Date TEXT NOT NULL
+                    );
+                    CREATE TABLE IF NOT EXISTS Clients (
+                        Id INTEGER PRIMARY KEY,
+                        FirstName TEXT, LastName TEXT, Phone TEXT, Email TEXT, Address TEXT, DeliveryAddress TEXT
+                    );
+                    CREATE TABLE IF NOT EXISTS Organizations (
+                        Id INTEGER PRIMARY KEY,
+                        Name TEXT, Address TEXT, INN TEXT, AccountNumber TEXT, Bank TEXT,
+                        Phone TEXT, Email TEXT, ContactPerson TEXT, DeliveryAddress TEXT
+                    );
+                    CREATE TABLE IF NOT EXISTS PreordersGeneral (
+                        SalesN INTEGER, OrderDate TEXT, ClientName TEXT, ClientPhone TEXT, Status TEXT, TotalAmount REAL
+                    );
+                    CREATE TABLE IF NOT EXISTS PreorderDetails (
+                        SalesN INTEGER, Article TEXT, Product TEXT, Quantity INTEGER, Price REAL, TotalAmount REAL
+                    );
+                    CREATE TABLE IF NOT EXISTS ShopRequisites (
+                        id INTEGER PRIMARY KEY,
+                        store_name TEXT, beneficiary TEXT, beneficiary_bank TEXT, iik TEXT, kbe TEXT, bik TEXT,
+                        payment_purpose_code TEXT, iin_bin TEXT, nds REAL, director TEXT, accountant TEXT,
+                        created_at TEXT, updated_at TEXT
+                    );
+                    CREATE TABLE IF NOT EXISTS PriceSettings (
+                        SettingType TEXT NOT NULL UNIQUE,
+                        Value REAL NOT NULL DEFAULT 0
+                    );
+                    CREATE TABLE IF NOT EXISTS SupplierOrders (
+                        Id INTEGER PRIMARY KEY,
+                        OrderDate TEXT, SupplierId INTEGER, Status TEXT, TotalAmount REAL
+                    );
+                    CREATE TABLE IF NOT EXISTS OrderItems (
+                        OrderId INTEGER, Article TEXT, ProductName TEXT, Quantity INTEGER, UnitPrice REAL
+                    );
+                    CREATE TABLE IF NOT EXISTS ExchangeTransactions (
+                        OriginalSaleID INTEGER, NewSaleID INTEGER, Amount REAL, TransactionType TEXT, TransactionDate TEXT
+                    );
+                    CREATE TABLE IF NOT EXISTS license_block (
+                        id INTEGER PRIMARY KEY,
+                        machine_id TEXT,
+                        blocked_until TEXT,
+                        block_message TEXT,
+                        updated_at TEXT
+                    );";
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = createOtherTablesCommand;
+                    await command.ExecuteNonQueryAsync();
+                }
+
+                // Строка лицензии: новый идентификатор машины, срок не задан (программа заблокирована до активации)
+                var insertLicenseRowCommand = @"
+                    INSERT OR IGNORE INTO license_block (id, machine_id) VALUES (1, $MachineId);";
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = insertLicenseRowCommand;
+                    command.Parameters.AddWithValue("$MachineId", Guid.NewGuid().ToString("N").ToUpperInvariant());
                     await command.ExecuteNonQueryAsync();
                 }
             }
@@ -1010,7 +1103,7 @@ namespace RenviRio.Models
                     var row = new StockRow
                     {
                         Id = reader.GetInt32("Id"),
-                        Category = reader.GetString("Category"),
+                        Category = GetStringOrNull(reader, "Category"),
                         Property1 = reader.IsDBNull(reader.GetOrdinal("Property1")) ? null : reader.GetString("Property1"),
                         Property2 = reader.IsDBNull(reader.GetOrdinal("Property2")) ? null : reader.GetString("Property2"),
                         Property3 = reader.IsDBNull(reader.GetOrdinal("Property3")) ? null : reader.GetString("Property3"),
