@@ -307,6 +307,18 @@ namespace RenviRio
         }
 
 
+        /// <summary>
+        /// Stock prices are ru-RU text: a dot is turned into a comma before parsing, and a NULL or
+        /// a value that cannot be parsed stays 0 with no warning.
+        /// </summary>
+        private static decimal ReadStockPrice(System.Data.Common.DbDataReader reader, int ordinal)
+        {
+            decimal price = 0m;
+            if (!reader.IsDBNull(ordinal))
+                decimal.TryParse(reader.GetString(ordinal).Replace(".", ","), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.GetCultureInfo("ru-RU"), out price);
+            return price;
+        }
+
         // Метод для обновления номера чека
         private void UpdateSaleNumber()
         {
@@ -1094,13 +1106,6 @@ namespace RenviRio
                             while (await reader.ReadAsync())
                             {
                                 string article = reader.GetString(4);
-                                decimal purchasePrice = 0m;
-                                decimal salePrice = 0m;
-                                // Prices are ru-RU text, parsed as Sell_Click does.
-                                if (!reader.IsDBNull(7))
-                                    decimal.TryParse(reader.GetString(7).Replace(".", ","), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.GetCultureInfo("ru-RU"), out purchasePrice);
-                                if (!reader.IsDBNull(8))
-                                    decimal.TryParse(reader.GetString(8).Replace(".", ","), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.GetCultureInfo("ru-RU"), out salePrice);
                                 // A later row with the same Property6 overwrites an earlier one,
                                 // so only the last stock row per article is used.
                                 stockData[article] = (
@@ -1110,8 +1115,8 @@ namespace RenviRio
                                     reader.IsDBNull(3) ? "" : reader.GetString(3),
                                     reader.IsDBNull(5) ? "" : reader.GetString(5),
                                     reader.IsDBNull(6) ? "" : reader.GetString(6),
-                                    purchasePrice,
-                                    salePrice
+                                    ReadStockPrice(reader, 7),
+                                    ReadStockPrice(reader, 8)
                                 );
                             }
                         }
@@ -1516,15 +1521,6 @@ namespace RenviRio
                             while (await reader.ReadAsync())
                             {
                                 string article = reader.GetString(4);
-                                decimal purchasePrice = 0m;
-                                decimal salePrice = 0m;
-                                // Prices here are read as text, with a dot turned into a comma for
-                                // ru-RU parsing; a value that cannot be parsed stays 0 with no
-                                // warning.
-                                if (!reader.IsDBNull(7))
-                                    decimal.TryParse(reader.GetString(7).Replace(".", ","), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.GetCultureInfo("ru-RU"), out purchasePrice);
-                                if (!reader.IsDBNull(8))
-                                    decimal.TryParse(reader.GetString(8).Replace(".", ","), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.GetCultureInfo("ru-RU"), out salePrice);
                                 stockData[article] = (
                                     reader.IsDBNull(0) ? 0 : reader.GetInt32(0),
                                     reader.IsDBNull(1) ? "Неизвестный товар" : reader.GetString(1),
@@ -1532,8 +1528,8 @@ namespace RenviRio
                                     reader.IsDBNull(3) ? "" : reader.GetString(3),
                                     reader.IsDBNull(5) ? "" : reader.GetString(5),
                                     reader.IsDBNull(6) ? "" : reader.GetString(6),
-                                    purchasePrice,
-                                    salePrice
+                                    ReadStockPrice(reader, 7),
+                                    ReadStockPrice(reader, 8)
                                 );
                             }
                         }
@@ -1824,13 +1820,6 @@ namespace RenviRio
                         while (await reader.ReadAsync())
                         {
                             string article = reader.GetString(4);
-                            decimal purchasePrice = 0m;
-                            decimal salePrice = 0m;
-                            // Prices are ru-RU text, parsed as Sell_Click does.
-                            if (!reader.IsDBNull(7))
-                                decimal.TryParse(reader.GetString(7).Replace(".", ","), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.GetCultureInfo("ru-RU"), out purchasePrice);
-                            if (!reader.IsDBNull(8))
-                                decimal.TryParse(reader.GetString(8).Replace(".", ","), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.GetCultureInfo("ru-RU"), out salePrice);
                             stockData[article] = (
                                 reader.IsDBNull(0) ? 0 : reader.GetInt32(0),
                                 reader.IsDBNull(1) ? "Неизвестный товар" : reader.GetString(1),
@@ -1838,8 +1827,8 @@ namespace RenviRio
                                 reader.IsDBNull(3) ? "" : reader.GetString(3),
                                 reader.IsDBNull(5) ? "" : reader.GetString(5),
                                 reader.IsDBNull(6) ? "" : reader.GetString(6),
-                                purchasePrice,
-                                salePrice
+                                ReadStockPrice(reader, 7),
+                                ReadStockPrice(reader, 8)
                             );
                         }
                     }
