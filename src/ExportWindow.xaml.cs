@@ -91,9 +91,8 @@ namespace RenviRio
                 ShowProgressOverlay("Подготовка к экспорту...");
 
                 var stopwatch = Stopwatch.StartNew();
-                // The file name carries the time to the second, so two exports in the same second
-                // would target the same path. The text in FileNameTextBox is not used here.
-                string outputPath = Path.Combine(Path.GetTempPath(), $"PriceList_{DateTime.Now:yyyyMMdd_HHmmss}.xlsx");
+                // The file takes the name typed in FileNameTextBox, in the temp folder.
+                string outputPath = Path.Combine(Path.GetTempPath(), $"{FileNameTextBox.Text}.xlsx");
 
                 using (var workbook = new XLWorkbook())
                 {

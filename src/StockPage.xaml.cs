@@ -83,10 +83,10 @@ namespace RenviRio
             ResetColorButton.Click += ResetColorButton_Click;
             CheckDuplicatesButton.Click += CheckDuplicatesButton_Click;
 
+            StockTabs.SelectionChanged += StockTabs_SelectionChanged; // Подписываемся на событие смены вкладки
+
             PopulateTabs(); // Создаем вкладки при создании страницы
             CategoryManager.CategoriesChanged += PopulateTabs; // Подписываемся на событие обновления категорий
-
-            StockTabs.SelectionChanged += StockTabs_SelectionChanged; // Подписываемся на событие смены вкладки
 
             this.Loaded += StockPage_Loaded;
             // The handler is started without being awaited. Its errors are caught inside
@@ -689,7 +689,7 @@ namespace RenviRio
             if (StockTabs.Items.Count > 0)
             {
                 // Setting index 0 raises SelectionChanged, which loads the first category. This is
-                // the only initial load, since StockPage_Loaded does nothing.
+                // the only initial load of rows, so the constructor attaches that handler first.
                 StockTabs.SelectedIndex = 0;
             }
         }
@@ -975,12 +975,6 @@ namespace RenviRio
                         return;
                     }
 
-                    // The offset is computed from _currentPage before the total is known. If rows
-                    // were deleted and the page is now past the end, this load returns an empty
-                    // page. _currentPage is then clamped below, but nothing is loaded again.
-                    int offset = (_currentPage - 1) * _itemsPerPage;
-                    if (offset < 0) offset = 0;
-
                     ShowProgressOverlay($"Загрузка данных для категории '{categoryName}' (страница {_currentPage})...");
 
                     List<StockRow>? data = null;
@@ -995,6 +989,10 @@ namespace RenviRio
                             try
                             {
                                 totalCategoryItems = await Database.GetRowCountAsync(categoryName);
+                                // The page is clamped to the category's count before the offset is
+                                // computed, so a page past the end loads the last page.
+                                int lastPage = Math.Max(1, (int)Math.Ceiling((double)totalCategoryItems / _itemsPerPage));
+                                int offset = (Math.Clamp(_currentPage, 1, lastPage) - 1) * _itemsPerPage;
                                 data = await Database.GetStockRowsAsync(categoryName, _itemsPerPage, offset);
                                 break;
                             }

@@ -111,9 +111,9 @@ namespace RenviRio.Models
                 if (value is double dVal) return (decimal)dVal;
                 if (value is float fVal) return (decimal)fVal;
                 if (value is int iVal) return iVal;
-                // Text is parsed in ru-RU, so "12,5" gives 12.5 while "12.5" is read with the dot
-                // as a group separator.
-                if (value is string str && decimal.TryParse(str, NumberStyles.Any, ruCulture, out decimal result)) return result;
+                // Text is parsed in ru-RU after a dot is turned into a comma, so "12,5" and
+                // "12.5" both give 12.5.
+                if (value is string str && decimal.TryParse(str.Replace(".", ","), NumberStyles.Any, ruCulture, out decimal result)) return result;
                 return 0;
             }
             catch (Exception)

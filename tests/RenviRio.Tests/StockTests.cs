@@ -51,6 +51,7 @@ namespace RenviRio.Tests
         {
             await Database.SaveStockRowAsync(Row("Кроссовки беговые", "K-42", "1 234,50"), "Обувь");
             await Database.SaveStockRowAsync(Row("Кеды", "K-43", "990,00"), "Обувь");
+            await Database.SaveStockRowAsync(Row("Шнурки", "K-44", "7.50"), "Обувь");
 
             Assert.Empty(await Database2.SearchProductsAsync("K-4"));
 
@@ -58,6 +59,7 @@ namespace RenviRio.Tests
             Assert.Equal("Кроссовки беговые", byArticle.Name);
             Assert.Equal(1234.50m, byArticle.Price);
             Assert.Equal("пара", byArticle.Unit);
+            Assert.Equal(7.50m, Assert.Single(await Database2.SearchProductsAsync("K-44")).Price);
 
             var byName = Assert.Single(await Database2.SearchProductsAsync("беговые"));
             Assert.Equal("K-42", byName.Article);
