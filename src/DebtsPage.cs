@@ -301,16 +301,10 @@ namespace RenviRio
                             var cachedDebts = _debtsCache
                                 .Where(d => (string.IsNullOrWhiteSpace(SearchText) || d.ClientName.Contains(SearchText, StringComparison.OrdinalIgnoreCase)) &&
                                             (_selectedClient == null || d.ClientPhoneNumber == _selectedClient.Phone))
-                                .Skip((CurrentPage - 1) * _pageSize)
-                                .Take(_pageSize)
                                 .ToList();
-                            var cachedTotalAmount = _debtsCache
-                                .Where(d => (string.IsNullOrWhiteSpace(SearchText) || d.ClientName.Contains(SearchText, StringComparison.OrdinalIgnoreCase)) &&
-                                            (_selectedClient == null || d.ClientPhoneNumber == _selectedClient.Phone))
-                                .Sum(d => d.TotalAmount);
-                            // The record count comes from the cached value, while the amount is
-                            // summed from the filtered list.
-                            return (_debtsCacheTotalRecords, cachedTotalAmount, cachedDebts);
+                            // The record count, the amount and the page all come from the
+                            // filtered list.
+                            return (cachedDebts.Count, cachedDebts.Sum(d => d.TotalAmount), cachedDebts.Skip((CurrentPage - 1) * _pageSize).Take(_pageSize).ToList());
                         }
                     }
 
@@ -418,9 +412,9 @@ namespace RenviRio
                             }
                         }
 
-                        // The cache keeps every row the filtered query returned, not just the
-                        // current page.
-                        lock (_debtsCacheLock)
+                        // The cache keeps every row of an unfiltered query, not just the current
+                        // page, so later filters are applied to all debts.
+                        if (!conditions.Any()) lock (_debtsCacheLock)
                         {
                             _debtsCache = debts;
                             _debtsCacheTotalRecords = totalRecords;
@@ -484,8 +478,12 @@ namespace RenviRio
                 // no records it stays at 1, so the page text never reads "of 0".
                 TotalPages = _totalRecords > 0 ? (int)Math.Ceiling((double)_totalRecords / _pageSize) : 1;
                 // Setting CurrentPage here calls LoadDebtsAsync again, but that call returns at
-                // once because IsLoading is still true.
-                if (CurrentPage > TotalPages) CurrentPage = TotalPages;
+                // once because IsLoading is still true, so the clamped page is loaded here.
+                if (CurrentPage > TotalPages)
+                {
+                    CurrentPage = TotalPages;
+                    (_, totalAmount, debts) = await LoadDebtsDataAsync(cancellationToken);
+                }
 
                 // The collection is replaced on the dispatcher, because Debts is bound to the
                 // grid.
@@ -631,7 +629,7 @@ namespace RenviRio
                                         // and Size together. Null Article or Size is sent as an
                                         // empty string, so it only matches rows that store an
                                         // empty string.
-                                        string updateDebtsSql = @"UPDATE Debts SET Quantity = $NewQuantity, TotalAmount = $NewTotalAmount 
+                                        string updateDebtsSql = @"UPDATE Debts SET Quantity = $NewQuantity, TotalAmount = $NewTotalAmount, Profit = Profit * $NewQuantity / Quantity 
                                                          WHERE SalesN = $SalesN AND Article = $Article AND Size = $Size";
                                         using (var updateCmd = connection.CreateCommand())
                                         {
