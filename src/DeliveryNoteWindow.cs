@@ -449,9 +449,8 @@ namespace RenviRio
                     MessageBox.Show("Накладная успешно сохранена!", "Успех", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
 
-                // The temp file is deleted even though Excel may still hold it open after
-                // Process.Start; in that case the delete throws and the catch reports it.
-                File.Delete(tempPath);
+                // The temp file is left to Excel, which holds it open after Process.Start; it
+                // stays in the temp folder.
                 progressBar.Dispatcher.Invoke(() => progressBar.Visibility = Visibility.Collapsed);
             }
             catch (Exception ex)
@@ -493,30 +492,7 @@ namespace RenviRio
 
             if (wholePart >= 1000)
             {
-                long thousands = wholePart / 1000;
-
-                // Особый случай: "одна тысяча", "две тысячи", "три тысячи"
-                string hundredPart;
-                // Thousands is feminine, so a count ending in 1 or 2 (but not 11 or 12) needs
-                // "одна" and "две", as in "двадцать одна".
-                hundredPart = NumberToTextShort(thousands);
-                if (thousands % 10 == 1 && thousands % 100 != 11)
-                {
-                    hundredPart = hundredPart[..^"один".Length] + "одна";
-                }
-                else if (thousands % 10 == 2 && thousands % 100 != 12)
-                {
-                    hundredPart = hundredPart[..^"два".Length] + "две";
-                }
-
-                result += hundredPart;
-
-                if (thousands % 10 == 1 && thousands % 100 != 11)
-                    result += " тысяча ";
-                else if (thousands % 10 >= 2 && thousands % 10 <= 4 && (thousands % 100 < 10 || thousands % 100 >= 20))
-                    result += " тысячи ";
-                else
-                    result += " тысяч ";
+                result += ThousandsToText(wholePart / 1000);
                 wholePart %= 1000;
             }
 
@@ -543,6 +519,37 @@ namespace RenviRio
             else result += $" {decimalPart} тиынов";
 
             return result.Trim();
+        }
+
+        /// <summary>
+        /// Spells a count of thousands (1–999) with its word, e.g. 21 gives "двадцать одна тысяча ";
+        /// shared by amounts and quantities.
+        /// </summary>
+        private string ThousandsToText(long thousands)
+        {
+            // Особый случай: "одна тысяча", "две тысячи"
+            string hundredPart;
+            // Thousands is feminine, so a count ending in 1 or 2 (but not 11 or 12) needs
+            // "одна" and "две", as in "двадцать одна".
+            hundredPart = NumberToTextShort(thousands);
+            if (thousands % 10 == 1 && thousands % 100 != 11)
+            {
+                hundredPart = hundredPart[..^"один".Length] + "одна";
+            }
+            else if (thousands % 10 == 2 && thousands % 100 != 12)
+            {
+                hundredPart = hundredPart[..^"два".Length] + "две";
+            }
+
+            string result = hundredPart;
+
+            if (thousands % 10 == 1 && thousands % 100 != 11)
+                result += " тысяча ";
+            else if (thousands % 10 >= 2 && thousands % 10 <= 4 && (thousands % 100 < 10 || thousands % 100 >= 20))
+                result += " тысячи ";
+            else
+                result += " тысяч ";
+            return result;
         }
 
         /// <summary>
@@ -586,8 +593,8 @@ namespace RenviRio
         }
 
         /// <summary>
-        /// Quantity words use the feminine forms for 1 and 2 only; the fraction is dropped and
-        /// totals of 1000 or more throw in NumberToTextShort.
+        /// Quantity words use the feminine forms for 1 and 2 only, and thousands are spelled as
+        /// in amounts; the fraction is dropped.
         /// </summary>
         private string ConvertNumberToText_Quantity(decimal quantity)
         {
@@ -596,7 +603,8 @@ namespace RenviRio
             if (wholePart == 1) return "одна";
             if (wholePart == 2) return "две";
 
-            return NumberToTextShort(wholePart);
+            string thousandsPart = wholePart >= 1000 ? ThousandsToText(wholePart / 1000) : "";
+            return (thousandsPart + NumberToTextShort(wholePart % 1000)).Trim();
         }
         #endregion
         /// <summary>

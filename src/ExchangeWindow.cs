@@ -43,7 +43,8 @@ namespace RenviRio
             }
         }
 
-        public decimal ReturnAmount => _sale.Price * ReturnQuantity;
+        // The unit price paid, TotalAmount / Quantity, not the list price before the discount.
+        public decimal ReturnAmount => _sale.Quantity > 0 ? _sale.TotalAmount * ReturnQuantity / _sale.Quantity : 0;
 
         public Product SelectedProduct
         {
@@ -385,7 +386,7 @@ namespace RenviRio
                     }
 
                     // Сумма возврата товара
-                    decimal returnAmount = _sale.Price * ReturnQuantity;
+                    decimal returnAmount = ReturnAmount;
                     using (var cmd = connection.CreateCommand())
                     {
                         cmd.Transaction = transaction;
@@ -538,7 +539,7 @@ namespace RenviRio
                 // Computed again from the current property values, giving the same result as
                 // newAmount - returnAmount in the transaction, for example 400.00 - 300.00 =
                 // 100.00 to be paid by the client.
-                decimal difference = (_selectedProduct.Price * NewQuantity) - (_sale.Price * ReturnQuantity);
+                decimal difference = (_selectedProduct.Price * NewQuantity) - ReturnAmount;
                 string diffMessage = difference > 0
                     ? $"Доплата клиента: {difference:N2}"
                     : difference < 0

@@ -974,8 +974,7 @@ namespace RenviRio
                     _invoiceCounter++;
                     SaveInvoiceCounter();
                 }
-                // The temp copy is removed whether or not the user saved.
-                File.Delete(tempWordPath);
+                // The temp copy is left to Word, which holds it open; it stays in the temp folder.
             }
             catch (Exception ex)
             {

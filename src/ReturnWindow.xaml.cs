@@ -35,10 +35,11 @@ namespace RenviRio
             }
         }
         /// <summary>
-        /// For example, a price of 150.00 with 2 units gives 300.00. The cash entry and the sale
-        /// line use the same product.
+        /// The unit price paid, TotalAmount / Quantity, times the units returned: a line of 2
+        /// totalling 1800 after its discount gives 900.00 for 1. The cash entry and the sale line
+        /// use the same amount.
         /// </summary>
-        public decimal ReturnAmount => _sale.Price * _returnQuantity;
+        public decimal ReturnAmount => _sale.Quantity > 0 ? _sale.TotalAmount * _returnQuantity / _sale.Quantity : 0;
 
         public ICommand IncreaseQuantityCommand { get; }
         public ICommand DecreaseQuantityCommand { get; }
@@ -162,7 +163,7 @@ namespace RenviRio
                             }
 
                             // Добавление записи в Transactions с типом "Расходы"
-                            decimal returnAmount = _sale.Price * _returnQuantity;
+                            decimal returnAmount = ReturnAmount;
                             string insertTransactionQuery = @"
                                 INSERT INTO Transactions (Date, Time, Article, Description, Quantity, Discount, Price, Total, Type, CostItemId)
                                 VALUES ($Date, $Time, $Article, $Description, $Quantity, $Discount, $Price, $Total, $Type, $CostItemId)";
