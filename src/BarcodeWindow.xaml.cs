@@ -39,8 +39,8 @@ namespace RenviRio
             using var conn = new SqliteConnection(_connectionString);
             conn.Open();
             using var cmd = conn.CreateCommand();
-            cmd.CommandText = "SELECT COUNT(*) FROM Stock WHERE Property6 = @code";
-            var codeParameter = cmd.Parameters.Add("@code", SqliteType.Text);
+            cmd.CommandText = "SELECT COUNT(*) FROM Stock WHERE Property6 = $code";
+            var codeParameter = cmd.Parameters.AddWithValue("$code", "");
 
             while (true)
             {

@@ -7,7 +7,7 @@ namespace RenviRio
 {
     public partial class CalculatorWindow : Window
     {
-        private static readonly CultureInfo Culture = new CultureInfo("ru-RU");
+        private static readonly CultureInfo Culture = CultureInfo.GetCultureInfo("ru-RU");
         private decimal _accumulator;
         private string _pendingOperator;
         // True when the next digit starts a new number instead of extending the display.
@@ -58,13 +58,21 @@ namespace RenviRio
             {
                 try
                 {
-                    value = _pendingOperator switch
+                    switch (_pendingOperator)
                     {
-                        "+" => _accumulator + value,
-                        "−" => _accumulator - value,
-                        "×" => _accumulator * value,
-                        _ => _accumulator / value
-                    };
+                        case "+":
+                            value = _accumulator + value;
+                            break;
+                        case "−":
+                            value = _accumulator - value;
+                            break;
+                        case "×":
+                            value = _accumulator * value;
+                            break;
+                        default:
+                            value = _accumulator / value;
+                            break;
+                    }
                 }
                 catch (DivideByZeroException)
                 {

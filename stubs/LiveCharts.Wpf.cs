@@ -42,9 +42,6 @@ namespace LiveCharts.Wpf
         public static readonly DependencyProperty LabelFormatterProperty = DependencyProperty.Register(
             nameof(LabelFormatter), typeof(Func<double, string>), typeof(Axis), new PropertyMetadata(null, OnAxisChanged));
 
-        public static readonly DependencyProperty TitleProperty = DependencyProperty.Register(
-            nameof(Title), typeof(string), typeof(Axis), new PropertyMetadata(null, OnAxisChanged));
-
         internal CartesianChart Owner;
 
         public IList<string> Labels
@@ -57,12 +54,6 @@ namespace LiveCharts.Wpf
         {
             get { return (Func<double, string>)GetValue(LabelFormatterProperty); }
             set { SetValue(LabelFormatterProperty, value); }
-        }
-
-        public string Title
-        {
-            get { return (string)GetValue(TitleProperty); }
-            set { SetValue(TitleProperty, value); }
         }
 
         private static void OnAxisChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
