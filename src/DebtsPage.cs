@@ -34,7 +34,6 @@ namespace RenviRio
         private decimal _totalDebtAmount;
         private ClientInfo _selectedClient;
         private static List<Debt> _debtsCache = null;
-        private static int _debtsCacheTotalRecords = 0;
         private static decimal _debtsCacheTotalAmount = 0;
         private static readonly object _debtsCacheLock = new object();
         private System.Threading.CancellationTokenSource _loadDebtsCts = new System.Threading.CancellationTokenSource();
@@ -417,7 +416,6 @@ namespace RenviRio
                         if (!conditions.Any()) lock (_debtsCacheLock)
                         {
                             _debtsCache = debts;
-                            _debtsCacheTotalRecords = totalRecords;
                             _debtsCacheTotalAmount = totalAmount;
                         }
 
@@ -807,7 +805,6 @@ namespace RenviRio
             lock (_debtsCacheLock)
             {
                 _debtsCache = null;
-                _debtsCacheTotalRecords = 0;
                 _debtsCacheTotalAmount = 0;
             }
         }

@@ -978,7 +978,6 @@ namespace RenviRio
                     ShowProgressOverlay($"Загрузка данных для категории '{categoryName}' (страница {_currentPage})...");
 
                     List<StockRow>? data = null;
-                    int totalCategoryItems = 0;
 
                     await Task.Run(async () =>
                     {
@@ -988,12 +987,15 @@ namespace RenviRio
                         {
                             try
                             {
-                                totalCategoryItems = await Database.GetRowCountAsync(categoryName);
-                                // The page is clamped to the category's count before the offset is
-                                // computed, so a page past the end loads the last page.
-                                int lastPage = Math.Max(1, (int)Math.Ceiling((double)totalCategoryItems / _itemsPerPage));
-                                int offset = (Math.Clamp(_currentPage, 1, lastPage) - 1) * _itemsPerPage;
-                                data = await Database.GetStockRowsAsync(categoryName, _itemsPerPage, offset);
+                                _totalItems = await Database.GetRowCountAsync(categoryName);
+                                // Pages are rounded up, for example 61 items at 30 per page give 3
+                                // pages. An empty category still reports 1 page. The page is clamped
+                                // before the offset is computed, so a page past the end loads the last.
+                                _totalPages = (int)Math.Ceiling((double)_totalItems / _itemsPerPage);
+                                if (_totalPages == 0) _totalPages = 1;
+                                if (_currentPage > _totalPages) _currentPage = _totalPages;
+                                if (_currentPage < 1) _currentPage = 1;
+                                data = await Database.GetStockRowsAsync(categoryName, _itemsPerPage, (_currentPage - 1) * _itemsPerPage);
                                 break;
                             }
                             catch (Exception)
@@ -1004,14 +1006,6 @@ namespace RenviRio
                         }
                         if (data == null) throw new Exception("Failed to load data after multiple attempts.");
                     });
-
-                    _totalItems = totalCategoryItems;
-                    // Pages are rounded up, for example 61 items at 30 per page give 3 pages. An
-                    // empty category still reports 1 page.
-                    _totalPages = (int)Math.Ceiling((double)_totalItems / _itemsPerPage);
-                    if (_totalPages == 0) _totalPages = 1;
-                    if (_currentPage > _totalPages) _currentPage = _totalPages;
-                    if (_currentPage < 1) _currentPage = 1;
 
                     if (selectedTab.Content is ScrollViewer scrollViewer && scrollViewer.Content is DataGrid dataGrid)
                     {
