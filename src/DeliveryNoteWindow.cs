@@ -523,9 +523,9 @@ namespace RenviRio
 
         /// <summary>
         /// Spells a count of thousands (1–999) with its word, e.g. 21 gives "двадцать одна тысяча ";
-        /// shared by amounts and quantities.
+        /// shared by amounts and quantities here and by the invoice's amount in words.
         /// </summary>
-        private string ThousandsToText(long thousands)
+        internal static string ThousandsToText(long thousands)
         {
             // Особый случай: "одна тысяча", "две тысячи"
             string hundredPart;
@@ -556,7 +556,7 @@ namespace RenviRio
         /// Spells 1–999 in masculine form; 0 gives an empty string, and values of 1000 or more
         /// index past the hundreds table and throw.
         /// </summary>
-        private string NumberToTextShort(long num)
+        private static string NumberToTextShort(long num)
         {
             if (num == 0) return "";
 

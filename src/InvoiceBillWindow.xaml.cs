@@ -229,22 +229,9 @@ namespace RenviRio
             // Обработка тысяч
             if (amountInt >= 1000)
             {
-                long thousands = amountInt / 1000;
-                string thousandsText;
-                // Thousands are feminine in Russian, so the feminine forms replace the last "один"
-                // and "два" whenever the count ends in 1 or 2 (but not 11 or 12).
-                thousandsText = NumberToTextUnderThousand(thousands);
-                if (thousands % 10 == 1 && thousands % 100 != 11)
-                    thousandsText = thousandsText[..^"один".Length] + "одна";
-                else if (thousands % 10 == 2 && thousands % 100 != 12)
-                    thousandsText = thousandsText[..^"два".Length] + "две";
-                result += $"{thousandsText} ";
-                if (thousands % 10 == 1 && thousands % 100 != 11)
-                    result += "тысяча ";
-                else if (thousands % 10 >= 2 && thousands % 10 <= 4 && (thousands % 100 < 10 || thousands % 100 >= 20))
-                    result += "тысячи ";
-                else
-                    result += "тысяч ";
+                // Thousands are feminine in Russian ("двадцать одна тысяча"), spelled as in the
+                // delivery note.
+                result += DeliveryNoteWindow.ThousandsToText(amountInt / 1000);
                 amountInt %= 1000;
             }
 
