@@ -194,7 +194,7 @@ namespace RenviRio
                         CAST(strftime('%m', SaleDate) AS INTEGER) AS MonthNum,
                         SUM(TotalAmount) AS TotalAmount
                     FROM Sales 
-                    WHERE SaleDate >= date('now', 'start of month', '-11 months')
+                    WHERE SaleDate >= date('now', 'localtime', 'start of month', '-11 months')
                     GROUP BY YearMonth
                     ORDER BY YearMonth";
                 using (var reader = await cmd.ExecuteReaderAsync())
@@ -253,7 +253,7 @@ namespace RenviRio
                     SUM(ABS(CAST(Total AS REAL))) AS TotalExpenses
                 FROM Transactions
                 WHERE Type = 'Расходы'
-                  AND Date >= date('now', 'start of month', '-11 months')
+                  AND Date >= date('now', 'localtime', 'start of month', '-11 months')
                   AND Total IS NOT NULL
                 GROUP BY YearMonth
                 ORDER BY YearMonth";

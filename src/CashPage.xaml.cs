@@ -14,9 +14,10 @@ namespace RenviRio
     {
         /// <summary>
         /// Reentrancy guard for LoadTransactionsAsync. A reload requested while one is running is
-        /// dropped, not queued.
+        /// not dropped: reloadPending makes the running one load again when it ends.
         /// </summary>
         private bool isLoading;
+        private bool reloadPending;
         /// <summary>
         /// Static, so every CashPage instance shares one list, and a reload from any instance
         /// replaces it for all.
@@ -42,8 +43,8 @@ namespace RenviRio
         public CashPage()
         {
             InitializeComponent();
-            // Setting SelectedDate raises SelectedDatesChanged, which starts a load. Together with
-            // the load below, this can lead to one of them being skipped by the isLoading guard.
+            // Setting SelectedDate raises SelectedDatesChanged, which starts a load. The load below
+            // then finds it running and has it load once more when it ends.
             Calendar.SelectedDate = selectedDate;
             Calendar.DisplayDate = selectedDate;
             // Neither task is awaited, so the constructor returns before any data arrives.
@@ -71,8 +72,9 @@ namespace RenviRio
         /// </summary>
         public async Task LoadTransactionsAsync()
         {
-            if (isLoading) return;
+            if (isLoading) { reloadPending = true; return; }
             isLoading = true;
+            reloadPending = false;
             try
             {
                 var tx = await DatabaseCash.GetTransactionsAsync();
@@ -92,6 +94,7 @@ namespace RenviRio
             {
                 isLoading = false;
             }
+            if (reloadPending) await LoadTransactionsAsync();
         }
 
         private void UpdateTotal()
@@ -140,8 +143,8 @@ namespace RenviRio
 
                 await DatabaseCash.AddTransactionAsync(transaction);
                 // Reloads from the database instead of appending locally, so the view reflects
-                // what was actually stored. If a load is already running, this call returns
-                // without reloading.
+                // what was actually stored. If a load is already running, that load runs again
+                // when it ends.
                 await LoadTransactionsAsync();
                 AmountTextBox.Text = string.Empty;
                 TypeComboBox.SelectedIndex = -1;

@@ -24,9 +24,10 @@ namespace RenviRio
                 if (_categories == null)
                 {
                     _categories = new System.Collections.ObjectModel.ObservableCollection<ProductCategory>();
-                    // The first read returns an empty collection and fills it later on a
-                    // thread-pool thread. Clear and Add then run off the UI thread.
-                    System.Threading.Tasks.Task.Run(() => LoadCategoriesAsync());
+                    // The first read returns an empty collection and fills it later. The load
+                    // starts on the reading thread and resumes there, so Clear and Add run on
+                    // the UI thread that bound the collection.
+                    _ = LoadCategoriesAsync();
                 }
                 return _categories;
             }

@@ -94,8 +94,15 @@ namespace RenviRio
                     System.Windows.MessageBox.Show("Категория с таким именем уже существует.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
-                await CategoryManager.AddCategoryAsync(newCategoryName);
-                NewCategoryTextBox.Clear();
+                try
+                {
+                    await CategoryManager.AddCategoryAsync(newCategoryName);
+                    NewCategoryTextBox.Clear();
+                }
+                catch (Exception ex)
+                {
+                    System.Windows.MessageBox.Show($"Ошибка добавления категории: {ex.Message}", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
 
@@ -109,7 +116,14 @@ namespace RenviRio
                 {
                     // The list refreshes through the CategoriesChanged subscription rather than a
                     // direct reload here.
-                    await CategoryManager.DeleteCategoryAsync(selectedCategory);
+                    try
+                    {
+                        await CategoryManager.DeleteCategoryAsync(selectedCategory);
+                    }
+                    catch (Exception ex)
+                    {
+                        System.Windows.MessageBox.Show($"Ошибка удаления категории: {ex.Message}", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
                 }
             }
             else

@@ -745,7 +745,11 @@ namespace RenviRio
             }
             catch (Exception ex)
             {
-                Dispatcher.Invoke(() => MessageBox.Show($"Ошибка при проверке состояния склада: {ex.Message}", "Ошибка"));
+                Dispatcher.Invoke(() =>
+                {
+                    StockProgressBar.Visibility = Visibility.Collapsed;
+                    MessageBox.Show($"Ошибка при проверке состояния склада: {ex.Message}", "Ошибка");
+                });
             }
         }
         private void ShowLowStockDetails_Click(object sender, RoutedEventArgs e)
@@ -1667,7 +1671,9 @@ namespace RenviRio
                         OnSaleCompleted?.Invoke();
 
                         // Обновление данных страницы
-                        await Application.Current.Dispatcher.InvokeAsync(async () =>
+                        // The outer await takes the refresh task from the dispatcher, the inner one
+                        // waits for the refresh itself, so the window closes only after it.
+                        await await Application.Current.Dispatcher.InvokeAsync(async () =>
                         {
                             await LoadLastSaleNumberAsync();
                             await CheckStockOnLoadAsync();

@@ -177,12 +177,16 @@ namespace RenviRio
             {
                 MessageBox.Show($"Ошибка: {ex.Message}", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
             }
-            finally
-            {
-                // Runs on success, error and the template-missing return alike. After this the
-                // bitmap is disposed, so a second click reuses a disposed image.
-                _barcodeBitmap?.Dispose();
-            }
+        }
+
+        /// <summary>
+        /// The bitmap is disposed when the window closes, not after a print, so a click after a
+        /// missing template or an error can print again.
+        /// </summary>
+        protected override void OnClosed(EventArgs e)
+        {
+            base.OnClosed(e);
+            _barcodeBitmap?.Dispose();
         }
     }
 }

@@ -22,11 +22,9 @@ namespace RenviRio
                 var usernames = await repo.GetAllUsernamesAsync();
                 UserNameComboBox.ItemsSource = usernames;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Every exception while loading users, whatever its cause, shows this same restart
-                // message.
-                MessageBox.Show("База данных создана. Перезапустите приложение!");
+                MessageBox.Show("Ошибка загрузки пользователей: " + ex.Message);
             }
 
         }

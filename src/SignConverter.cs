@@ -9,12 +9,13 @@ namespace RenviRio
         public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         {
             // Both bindings must be present and of the right type, otherwise the result is "0.00".
-            // The type string is checked but does not change the output.
+            // An expense ("Расходы") shows as negative and any other type as positive, as the cash
+            // page stores them.
             if (values[0] is decimal amount && values[1] is string type)
             {
                 // The converter parameter, when given, is the numeric format. The default "F2"
                 // uses the current thread culture, not the culture argument.
-                return amount.ToString(parameter?.ToString() ?? "F2");
+                return (type == "Расходы" ? -Math.Abs(amount) : Math.Abs(amount)).ToString(parameter?.ToString() ?? "F2");
             }
             return "0.00";
         }

@@ -346,17 +346,16 @@ namespace RenviRio
                                 row => (row.Id, decimal.TryParse(row.Property1, out var q) ? q : 0m)     // Значение: (Id, Количество)
                             );
 
-                        // Rows are counted from the used range, but the start-row test below
-                        // compares sheet row numbers, so this figure only matches the rows
-                        // actually processed when the used range begins at sheet row 1. If the
-                        // sheet starts lower, or if startRow is past the last used row, the count
-                        // can be off, zero or negative, and the progress percentage below can
-                        // exceed 100 or divide by zero.
-                        int totalRowsToProcess = rows.Count - startRow + 1;
+                        // Counts the used rows at or below startRow by their sheet row numbers, as
+                        // the loop below tests them, so the figure matches the rows processed
+                        // wherever the used range begins.
+                        int totalRowsToProcess = rows.Count(r => r.RowNumber() >= startRow);
                         int processedCount = 0;
 
                         var rowsToImport = new List<StockRow>();
                         var rowsToUpdate = new List<(int Id, decimal NewQuantity, string CurrentDate, string Supplier)>();
+                        // New rows by (Товар, Артикул), so a product listed twice in the sheet is added once.
+                        var newItemsDict = new Dictionary<(string, string), StockRow>();
 
                         for (int i = 0; i < rows.Count; i++)
                         {
@@ -417,6 +416,14 @@ namespace RenviRio
                                             decimal newTotalQuantity = existingData.Item2 + importedQuantity;
                                             // При обновлении по совпадению Номенклатуры и Артикула сохраняем Лимит остатка существующей записи
                                             rowsToUpdate.Add((existingData.Id, newTotalQuantity, currentDate, supplier));
+                                            // A later row of the same product adds to this total.
+                                            existingItemsDict[lookupKey] = (existingData.Id, newTotalQuantity);
+                                            updatedCount++;
+                                        }
+                                        else if (newItemsDict.TryGetValue(lookupKey, out var addedRow))
+                                        {
+                                            // Товар уже добавлен выше в этом листе: складываем количество
+                                            addedRow.Property1 = (decimal.Parse(addedRow.Property1) + importedQuantity).ToString();
                                             updatedCount++;
                                         }
                                         else
@@ -424,6 +431,7 @@ namespace RenviRio
                                             // НЕ НАЙДЕН ТОВАР -> НОВАЯ ЗАПИСЬ
                                             newRow.Property1 = mappedValues["Наличие"];
                                             rowsToImport.Add(newRow);
+                                            newItemsDict[lookupKey] = newRow;
                                             importedCount++;
                                         }
                                     }
@@ -777,10 +785,11 @@ namespace RenviRio
                             {
                                 // Every row that shares the old article is rewritten, in every
                                 // category, not only the selected row. An empty old article
-                                // matches all rows whose article is empty.
-                                cmd.CommandText = @"UPDATE Stock SET Property6 = $NewBarcode WHERE Property6 = $OldArticle";
+                                // matches only the selected row, chosen by Id.
+                                cmd.CommandText = @"UPDATE Stock SET Property6 = $NewBarcode WHERE Id = $Id OR (Property6 = $OldArticle AND $OldArticle <> '')";
                                 cmd.Parameters.AddWithValue("$NewBarcode", barcodeWindow.GeneratedBarcode);
                                 cmd.Parameters.AddWithValue("$OldArticle", originalArticle);
+                                cmd.Parameters.AddWithValue("$Id", selectedItem.Id);
                                 await cmd.ExecuteNonQueryAsync();
                             }
                         }
@@ -904,10 +913,12 @@ namespace RenviRio
                         MessageBox.Show("Ошибка при сохранении: " + ex.Message, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
                         // On a failed save, a row that has not been stored yet (Id 0) is removed
                         // from the cross-category lists so that a phantom row is not left on
-                        // screen.
-                        if (editedRow.Id == 0 && (categoryName == "Результаты поиска" || categoryName == "Дубликаты артикулов"))
+                        // screen. The tab title tells which list, since categoryName now holds
+                        // the row's own category there.
+                        string tabTitle = selectedTab?.Header.ToString();
+                        if (editedRow.Id == 0 && (tabTitle == "Результаты поиска" || tabTitle == "Дубликаты артикулов"))
                         {
-                            if (categoryName == "Результаты поиска") _searchResultData.Remove(editedRow);
+                            if (tabTitle == "Результаты поиска") _searchResultData.Remove(editedRow);
                             else _duplicatesResultData.Remove(editedRow);
                         }
                     }

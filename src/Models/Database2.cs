@@ -111,6 +111,7 @@ namespace RenviRio.Models
                 if (value is double dVal) return (decimal)dVal;
                 if (value is float fVal) return (decimal)fVal;
                 if (value is int iVal) return iVal;
+                if (value is long lVal) return lVal;
                 // Text is parsed in ru-RU after a dot is turned into a comma, so "12,5" and
                 // "12.5" both give 12.5.
                 if (value is string str && decimal.TryParse(str.Replace(".", ","), NumberStyles.Any, ruCulture, out decimal result)) return result;
@@ -133,9 +134,9 @@ namespace RenviRio.Models
             try
             {
                 var value = reader.GetValue(ordinal);
-                // SQLite returns integers as long, which does not match int here and falls through
-                // to 0.
+                // SQLite returns integers as long, so both integer types are read.
                 if (value is int intVal) return intVal;
+                if (value is long longVal) return (int)longVal;
                 if (value is string str && int.TryParse(str, NumberStyles.Any, ruCulture, out int result)) return result;
                 return 0;
             }

@@ -69,6 +69,9 @@ namespace RenviRio.Models
             {
                 try
                 {
+                    // Rows read by a failed attempt are dropped, so a retry never returns them
+                    // twice.
+                    transactions.Clear();
                     await using var connection = new SqliteConnection(ConnectionString);
                     await connection.OpenAsync();
                     await using (var command = connection.CreateCommand())

@@ -263,14 +263,15 @@ namespace RenviRio.Models
                 using var connection = new SqliteConnection(ConnectionString);
                 await connection.OpenAsync();
 
-                var query = "SELECT COUNT(*) FROM Users WHERE Username = $Username AND PasswordHash = $PasswordHash";
+                // The stored value is a BCrypt hash, so the password is checked against it, as
+                // UserRepository does, and never compared as plain text.
+                var query = "SELECT PasswordHash FROM Users WHERE Username = $Username";
                 using var command = connection.CreateCommand();
                 command.CommandText = query;
                 command.Parameters.AddWithValue("$Username", username);
-                command.Parameters.AddWithValue("$PasswordHash", password);
 
-                var count = (long)await command.ExecuteScalarAsync();
-                return count > 0;
+                var hash = await command.ExecuteScalarAsync() as string;
+                return hash != null && BCrypt.Net.BCrypt.Verify(password, hash);
             }
             catch (Exception)
             {
@@ -1209,8 +1210,8 @@ namespace RenviRio.Models
                     var priceStr = reader.IsDBNull(reader.GetOrdinal("Price")) ? "0" : reader.GetString("Price");
                     var product = new Product
                     {
-                        Article = reader.GetString("Article"),
-                        Name = reader.GetString("Name"),
+                        Article = GetStringOrNull(reader, "Article"),
+                        Name = GetStringOrNull(reader, "Name"),
                         Price = decimal.TryParse(priceStr, NumberStyles.Any, CultureInfo.GetCultureInfo("ru-RU"), out decimal p) ? p : 0,
                         Quantity = 1,
                         Discount = 0

@@ -40,6 +40,10 @@ namespace RenviRio.Tests
             Assert.True(await repo.ValidateUserAsync("admin", "1234"));
             Assert.False(await repo.ValidateUserAsync("admin", "4321"));
             Assert.False(await repo.ValidateUserAsync("nobody", "1234"));
+
+            // The data layer's own check reads the same hash.
+            Assert.True(await Database.AuthenticateUserAsync("admin", "1234"));
+            Assert.False(await Database.AuthenticateUserAsync("admin", "4321"));
         }
 
         [Fact]

@@ -64,6 +64,10 @@ namespace RenviRio.Tests
             var byName = Assert.Single(await Database2.SearchProductsAsync("беговые"));
             Assert.Equal("K-42", byName.Article);
 
+            // The save path stores an empty article as NULL; the older search reads it as null.
+            await Database.SaveStockRowAsync(Row("Стельки", "", "150,00"), "Обувь");
+            Assert.Null(Assert.Single(await Database.SearchProductsAsync("Стельки")).Article);
+
             // The receipt line: 2 × 1234,50 less 10 % is 2222,10, and every change announces Total.
             bool totalAnnounced = false;
             byName.PropertyChanged += (s, e) => totalAnnounced |= e.PropertyName == nameof(Product.Total);
