@@ -47,7 +47,7 @@ namespace RenviRio
                         // time; the day part of the TimeSpan is dropped, so a span of one day or
                         // more loses its days.
                         command.Parameters.AddWithValue("$SaleTime", debt.SaleTime.ToString(@"hh\:mm\:ss"));
-                        command.Parameters.AddWithValue("$Status", debt.Status);
+                        command.Parameters.AddWithValue("$Status", (object)debt.Status ?? DBNull.Value);
                         command.Parameters.AddWithValue("$Article", (object)debt.Article ?? DBNull.Value);
                         command.Parameters.AddWithValue("$Product", (object)debt.Product ?? DBNull.Value);
                         command.Parameters.AddWithValue("$Size", (object)debt.Size ?? DBNull.Value);

@@ -29,6 +29,8 @@ namespace RenviRio
         private int _totalRecords;
         private int _totalPages;
         private bool _isLoading;
+        // Set when a load is asked for while one runs, so the running one loads again at its end.
+        private bool _reloadPending;
         private int _currentPage = 1;
         private int _pageSize = 30;
         private decimal _totalDebtAmount;
@@ -444,13 +446,14 @@ namespace RenviRio
 
         /// <summary>
         /// Reloads the current page. A call made while another load is running returns at once,
-        /// without queuing.
+        /// and the running load loads again when it ends, so the newest filter is shown.
         /// </summary>
         private async Task LoadDebtsAsync(CancellationToken cancellationToken = default)
         {
-            if (_isLoading) return;
+            if (_isLoading) { _reloadPending = true; return; }
 
             IsLoading = true;
+            _reloadPending = false;
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
 
             try
@@ -476,7 +479,8 @@ namespace RenviRio
                 // no records it stays at 1, so the page text never reads "of 0".
                 TotalPages = _totalRecords > 0 ? (int)Math.Ceiling((double)_totalRecords / _pageSize) : 1;
                 // Setting CurrentPage here calls LoadDebtsAsync again, but that call returns at
-                // once because IsLoading is still true, so the clamped page is loaded here.
+                // once because IsLoading is still true (it only asks for one more load at the
+                // end), so the clamped page is loaded here.
                 if (CurrentPage > TotalPages)
                 {
                     CurrentPage = TotalPages;
@@ -509,6 +513,8 @@ namespace RenviRio
                 IsLoading = false;
                 stopwatch.Stop();
             }
+            if (_reloadPending && !cancellationToken.IsCancellationRequested)
+                await LoadDebtsAsync();
         }
 
         /// <summary>
@@ -571,20 +577,25 @@ namespace RenviRio
                         {
                             try
                             {
-                                // A SalesN of 0 always takes the whole-sale path, whatever
+                                // A SalesN of 0 always takes the full-payment path, whatever
                                 // quantity was passed, because OnDeleteDebt sends 0 as the
                                 // quantity for such rows.
                                 if (isFullDeletion || debt.SalesN == 0)
                                 {
-                                    // Whole-sale deletion matches on SalesN alone, so every Debts
-                                    // row sharing that SalesN is removed, not only the row that
-                                    // was clicked.
-                                    string deleteFullSql = "DELETE FROM Debts WHERE SalesN = $SalesN";
+                                    // Only the clicked row is removed, matched by its client,
+                                    // article and size as well, because other clients' debts can
+                                    // share its SalesN and only this one is recorded as a sale. A
+                                    // missing value was read as "", so NULL matches it here.
+                                    string deleteFullSql = @"DELETE FROM Debts WHERE SalesN = $SalesN AND IFNULL(Article, '') = $Article
+                                                         AND IFNULL(Size, '') = $Size AND IFNULL(ClientPhoneNumber, '') = $ClientPhoneNumber";
                                     using (var deleteFullCmd = connection.CreateCommand())
                                     {
                                         deleteFullCmd.Transaction = transaction;
                                         deleteFullCmd.CommandText = deleteFullSql;
                                         deleteFullCmd.Parameters.AddWithValue("$SalesN", debt.SalesN);
+                                        deleteFullCmd.Parameters.AddWithValue("$Article", debt.Article ?? "");
+                                        deleteFullCmd.Parameters.AddWithValue("$Size", debt.Size ?? "");
+                                        deleteFullCmd.Parameters.AddWithValue("$ClientPhoneNumber", debt.ClientPhoneNumber ?? "");
                                         int rowsAffected = await deleteFullCmd.ExecuteNonQueryAsync(cancellationToken);
                                         // Zero rows affected throws inside the transaction, so the
                                         // rollback below runs and nothing is written to Sales or
@@ -820,7 +831,10 @@ namespace RenviRio
                 var scrollViewer = FindVisualChildren<ScrollViewer>(dataGrid).FirstOrDefault();
                 if (scrollViewer != null)
                 {
-                    scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset - e.Delta);
+                    // With item-based scrolling the offset counts rows, so one notch (120) moves
+                    // the system's wheel lines, not 120 rows.
+                    double step = scrollViewer.CanContentScroll ? e.Delta / 120.0 * SystemParameters.WheelScrollLines : e.Delta;
+                    scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset - step);
                     e.Handled = true;
                 }
             }

@@ -322,8 +322,9 @@ namespace RenviRio
                             worksheet.Cell($"O{row}").Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
                             worksheet.Cell($"O{row}").Style.Alignment.WrapText = true;
 
-                            // Ед. изм. (T:V) — берём из кэша (подставит ТОЛЬКО то, что есть в Stock)
-                            string unit = unitCache.GetValueOrDefault(article, "шт.");
+                            // Ед. изм. (T:V) — берём из кэша (подставит ТОЛЬКО то, что есть в Stock);
+                            // a product with no article looks up "", which no entry has.
+                            string unit = unitCache.GetValueOrDefault(article ?? "", "шт.");
                             if (string.IsNullOrWhiteSpace(unit)) unit = "шт.";
                             worksheet.Range($"T{row}:V{row}").Merge();
                             worksheet.Cell($"T{row}").Value = unit;
@@ -500,6 +501,9 @@ namespace RenviRio
             {
                 result += NumberToTextShort(wholePart);
             }
+            // Below 1 tenge the whole part is spelled as "ноль", as in the zero phrase above.
+            if (number < 1)
+                result += "ноль";
 
             // All three branches append the same word, since "тенге" does not change with the
             // number.
@@ -581,7 +585,7 @@ namespace RenviRio
             else if (num >= 10)
             {
                 // Numbers 10–19 have their own words, so the units step is skipped.
-                return result + teens[num - 10] + " ";
+                return result + teens[num - 10];
             }
 
             if (num > 0)

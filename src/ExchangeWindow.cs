@@ -20,6 +20,8 @@ namespace RenviRio
         private Product _selectedProduct;
         private string _exchangeSummary;
         private string _articleSearch;
+        // Set while an exchange is being written, so a second click cannot run it twice.
+        private bool _isCompleting;
 
         public SalesPage.Sale Sale => _sale;
 
@@ -268,10 +270,12 @@ namespace RenviRio
         private void DecreaseNewQuantity(object parameter) => NewQuantity--;
         private bool CanDecreaseNewQuantity(object parameter) => NewQuantity > 1;
 
-        private bool CanCompleteExchange(object parameter) => ReturnQuantity > 0 && _selectedProduct != null && NewQuantity > 0;
+        private bool CanCompleteExchange(object parameter) => ReturnQuantity > 0 && _selectedProduct != null && NewQuantity > 0 && !_isCompleting;
 
         private async void CompleteExchange(object parameter)
         {
+            if (_isCompleting) return;
+            _isCompleting = true;
             try
             {
                 // The command's CanExecute already checks this, but it is checked again because
@@ -356,9 +360,10 @@ namespace RenviRio
                         cmd.Parameters.AddWithValue("$Article", _sale.Article);
                         if (Convert.ToInt64(await cmd.ExecuteScalarAsync()) == 0)
                         {
-                            // The new row stores the original sale price in Property13, while
-                            // LoadProductsAsync reads Price from Property14.
-                            string insertStockQuery = "INSERT INTO Stock (Property6, Property1, Property2, Property13, Property12) VALUES ($Article, $Qty, $Product, $Price, $PurchasePrice)";
+                            // The new row stores the original sale price as the base price
+                            // (Property13) and the selling price (Property14) that
+                            // LoadProductsAsync reads, in the ru-RU text the stock table holds.
+                            string insertStockQuery = "INSERT INTO Stock (Property6, Property1, Property2, Property13, Property14, Property12) VALUES ($Article, $Qty, $Product, $Price, $Price, $PurchasePrice)";
                             using (var insCmd = connection.CreateCommand())
                             {
                                 insCmd.Transaction = transaction;
@@ -366,8 +371,8 @@ namespace RenviRio
                                 insCmd.Parameters.AddWithValue("$Article", _sale.Article);
                                 insCmd.Parameters.AddWithValue("$Qty", ReturnQuantity);
                                 insCmd.Parameters.AddWithValue("$Product", _sale.Product);
-                                insCmd.Parameters.AddWithValue("$Price", _sale.Price);
-                                insCmd.Parameters.AddWithValue("$PurchasePrice", _sale.PurchasePrice);
+                                insCmd.Parameters.AddWithValue("$Price", _sale.Price.ToString("F2", System.Globalization.CultureInfo.GetCultureInfo("ru-RU")));
+                                insCmd.Parameters.AddWithValue("$PurchasePrice", _sale.PurchasePrice.ToString("F2", System.Globalization.CultureInfo.GetCultureInfo("ru-RU")));
                                 await insCmd.ExecuteNonQueryAsync();
                             }
                         }
@@ -556,6 +561,10 @@ namespace RenviRio
             catch (Exception ex)
             {
                 MessageBox.Show($"Ошибка: {ex.Message}", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                _isCompleting = false;
             }
         }
 

@@ -240,6 +240,9 @@ namespace RenviRio
             {
                 result += $"{NumberToTextUnderThousand(amountInt)} ";
             }
+            // Below 1 tenge the whole part is spelled as "ноль", as in the zero phrase above.
+            if (number < 1)
+                result += "ноль ";
             result += "тенге";
 
             // Добавление тиынов
@@ -279,7 +282,7 @@ namespace RenviRio
             {
                 // Teens are a single word with no unit part, so this returns early and skips the
                 // units step. For example, 15 gives "пятнадцать", not "десять пять".
-                return $"{result}{teens[num - 10]} ";
+                return $"{result}{teens[num - 10]}";
             }
 
             if (num > 0)
@@ -572,7 +575,7 @@ namespace RenviRio
                         purposeHeader.SpacingAfter(0);
 
                         var row1_1 = table2.Rows[1].Cells[0];
-                        row1_1.SetBorder(TableCellBorderType.Bottom, new Border());
+                        row1_1.SetBorder(TableCellBorderType.Top, new Border());
                         row1_1.VerticalAlignment = Xceed.Document.NET.VerticalAlignment.Top;
                         row1_1.MarginTop = 0;
                         row1_1.MarginBottom = 0;
@@ -588,7 +591,7 @@ namespace RenviRio
                         bankPara.SpacingAfter(0);
 
                         var row1_2 = table2.Rows[1].Cells[1];
-                        row1_2.SetBorder(TableCellBorderType.Bottom, new Border());
+                        row1_2.SetBorder(TableCellBorderType.Top, new Border());
                         row1_2.VerticalAlignment = Xceed.Document.NET.VerticalAlignment.Top;
                         row1_2.MarginTop = 0;
                         row1_2.MarginBottom = 0;
@@ -603,7 +606,7 @@ namespace RenviRio
                         bikPara.SpacingAfter(0);
 
                         var row1_3 = table2.Rows[1].Cells[2];
-                        row1_3.SetBorder(TableCellBorderType.Bottom, new Border());
+                        row1_3.SetBorder(TableCellBorderType.Top, new Border());
                         row1_3.VerticalAlignment = Xceed.Document.NET.VerticalAlignment.Top;
                         row1_3.MarginTop = 0;
                         row1_3.MarginBottom = 0;

@@ -12,6 +12,8 @@ namespace RenviRio
         private readonly SalesPage _salesPage;
         private readonly SalesPage.Sale _sale;
         private int _returnQuantity;
+        // Set while a return is being written, so a second click cannot run it twice.
+        private bool _isCompleting;
 
         public SalesPage.Sale Sale => _sale;
         public int ReturnQuantity
@@ -96,6 +98,8 @@ namespace RenviRio
         /// </summary>
         private async void CompleteReturn(object parameter)
         {
+            if (_isCompleting) return;
+            _isCompleting = true;
             try
             {
                 // This repeats the CanCompleteReturn check, because the handler can be invoked
@@ -172,10 +176,10 @@ namespace RenviRio
                                 command.Transaction = transaction;
                                 command.CommandText = insertTransactionQuery;
                                 // Date and time are written as separate text columns in sortable
-                                // ISO-like formats. DateTime.Now is read twice, so the two values
-                                // can fall on either side of midnight.
-                                command.Parameters.AddWithValue("$Date", DateTime.Now.ToString("yyyy-MM-dd"));
-                                command.Parameters.AddWithValue("$Time", DateTime.Now.ToString("HH:mm:ss"));
+                                // ISO-like formats, both from one reading of the clock.
+                                var now = DateTime.Now;
+                                command.Parameters.AddWithValue("$Date", now.ToString("yyyy-MM-dd"));
+                                command.Parameters.AddWithValue("$Time", now.ToString("HH:mm:ss"));
                                 command.Parameters.AddWithValue("$Article", _sale.Article);
                                 command.Parameters.AddWithValue("$Description", $"(Возврат: {_sale.Product})"); // Добавляем пометку о возврате
                                 // Quantity and Total are stored as negatives, so the return
@@ -296,11 +300,15 @@ namespace RenviRio
             {
                 MessageBox.Show($"Ошибка при выполнении возврата: {ex.Message}", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
             }
+            finally
+            {
+                _isCompleting = false;
+            }
         }
 
         private bool CanCompleteReturn(object parameter)
         {
-            return _returnQuantity > 0;
+            return _returnQuantity > 0 && !_isCompleting;
         }
 
         public class RelayCommand : ICommand

@@ -26,6 +26,8 @@ namespace RenviRio
         private string _searchText;
         private DateTime? _selectedDate;
         private bool _isLoading;
+        // A load asked for while one runs: its ignoreSelectedDate, run when the running one ends.
+        private bool? _pendingIgnoreSelectedDate;
         private decimal _totalSalesAmount;
 
         public List<Sale> Sales => sales;
@@ -207,7 +209,7 @@ namespace RenviRio
             {
                 SelectedDate = calendar.SelectedDate.Value;
                 // The setter above has usually just started a load, so this call normally returns
-                // at once because of the loading guard.
+                // at once because of the loading guard, and that load runs once more at its end.
                 await LoadSalesAsync(ignoreSelectedDate: false);
                 // Focus moves at Background priority so the calendar finishes its own mouse
                 // handling first and does not take focus back.
@@ -309,11 +311,12 @@ namespace RenviRio
 
         public async Task LoadSalesAsync(bool ignoreSelectedDate = false, CancellationToken cancellationToken = default)
         {
-            // A load already in progress makes this call return at once rather than queue, so a
-            // SearchText or SelectedDate change that arrives mid-load is not reflected until the
-            // next trigger.
-            if (_isLoading) return;
+            // A load already in progress makes this call return at once; the running load then
+            // loads again when it ends, so a SearchText or SelectedDate change that arrives
+            // mid-load is shown.
+            if (_isLoading) { _pendingIgnoreSelectedDate = ignoreSelectedDate; return; }
             IsLoading = true;
+            _pendingIgnoreSelectedDate = null;
 
             var stopwatch = Stopwatch.StartNew();
             try
@@ -451,6 +454,10 @@ namespace RenviRio
                     DataGrid.Focus();
                 }, DispatcherPriority.Background, cancellationToken);
             }
+            catch (OperationCanceledException)
+            {
+                // The page was unloaded during the load; that is no error.
+            }
             catch (Exception ex)
             {
                 await Dispatcher.InvokeAsync(() => MessageBox.Show($"Ошибка загрузки данных продаж: {ex.Message}", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error));
@@ -462,6 +469,8 @@ namespace RenviRio
                 IsLoading = false;
                 stopwatch.Stop();
             }
+            if (_pendingIgnoreSelectedDate is bool pending && !cancellationToken.IsCancellationRequested)
+                await LoadSalesAsync(pending);
         }
         private void DataGrid_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
         {
@@ -470,9 +479,11 @@ namespace RenviRio
                 var scrollViewer = FindVisualChildren<ScrollViewer>(dataGrid).FirstOrDefault();
                 if (scrollViewer != null)
                 {
-                    // Scrolls by the raw wheel delta in offset units and marks the event handled
-                    // so the grid's own scrolling does not also apply.
-                    scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset - e.Delta);
+                    // Scrolls by the wheel delta and marks the event handled so the grid's own
+                    // scrolling does not also apply. With item-based scrolling the offset counts
+                    // rows, so one notch (120) moves the system's wheel lines, not 120 rows.
+                    double step = scrollViewer.CanContentScroll ? e.Delta / 120.0 * SystemParameters.WheelScrollLines : e.Delta;
+                    scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset - step);
                     e.Handled = true;
                 }
             }
@@ -506,7 +517,7 @@ namespace RenviRio
         public async Task RefreshDataAsync()
         {
             // Both loads run at once; if a sales load is already in progress this sales call
-            // returns without reloading.
+            // returns at once and that load runs again when it ends.
             var clientsTask = LoadClientsAsync();
             var salesTask = LoadSalesAsync(ignoreSelectedDate: false);
             await Task.WhenAll(clientsTask, salesTask);
@@ -559,9 +570,10 @@ namespace RenviRio
                 }).ToList();
 
                 var connectionString = App.ConnectionString;
-                // The customer name comes from the first matching row; the fallback applies only
-                // to a null name, not an empty one.
-                var customerName = relatedSales.FirstOrDefault()?.ClientName ?? "Не указано";
+                // The customer name comes from the first matching row; the loader stores a missing
+                // name as "", so the fallback applies to an empty name.
+                var customerName = relatedSales.FirstOrDefault()?.ClientName;
+                if (string.IsNullOrEmpty(customerName)) customerName = "Не указано";
 
                 var invoiceWindow = new InvoiceBillWindow(customerName, products, null, connectionString, targetSalesN);
                 invoiceWindow.ShowDialog();

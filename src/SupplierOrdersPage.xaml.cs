@@ -426,6 +426,8 @@ namespace RenviRio
                     return;
                 }
 
+                // A new order whose save rolls back gets Id 0 again, so a retry inserts it anew.
+                bool isNewOrder = CurrentOrder.Id == 0;
                 using (var connection = new SqliteConnection(App.ConnectionString))
                 {
                     await connection.OpenAsync();
@@ -491,6 +493,7 @@ namespace RenviRio
                         catch
                         {
                             transaction.Rollback();
+                            if (isNewOrder) CurrentOrder.Id = 0;
                             throw;
                         }
                     }
@@ -831,11 +834,11 @@ namespace RenviRio
                                 orderCommand.CommandText = deleteOrderQuery;
                                 orderCommand.Parameters.AddWithValue("$OrderId", order.Id);
                                 await orderCommand.ExecuteNonQueryAsync();
-
-                                // Удаляем из коллекции локально
-                                Orders.Remove(order);
                             }
                             transaction.Commit();
+                            // Удаляем из коллекции локально, только после фиксации
+                            foreach (var order in selectedOrders)
+                                Orders.Remove(order);
                         }
                         catch
                         {

@@ -83,7 +83,7 @@ namespace RenviRio
         }
 
         /// <summary>
-        /// Sample order total 1500.00 matches its items: 5 × 100.00 + 10 × 50.00 = 500 + 1000.
+        /// Sample order total 1000.00 matches its items: 5 × 100.00 + 10 × 50.00 = 500 + 500.
         /// </summary>
         private void InitializeSampleData()
         {
@@ -96,7 +96,7 @@ namespace RenviRio
                 OrderDate = DateTime.Now,
                 SupplierName = "Поставщик 1",
                 Status = "Черновик",
-                TotalAmount = 1500.00m,
+                TotalAmount = 1000.00m,
                 SelectedSupplier = Suppliers[0],
                 OrderItems = new ObservableCollection<OrderItem>
                 {
@@ -211,9 +211,10 @@ namespace RenviRio
                     ws.Cell(5, 2).Value = CurrentOrder.Status;
 
                     ws.Cell(6, 1).Value = "Общая сумма:";
-                    // Formatted with the current culture's currency symbol, so this cell holds
-                    // text, not a number.
-                    ws.Cell(6, 2).Value = CurrentOrder.TotalAmount.ToString("C");
+                    // Summed from the items, as SaveOrder does, so a draft not yet saved exports its
+                    // real total. Formatted with the current culture's currency symbol, so this
+                    // cell holds text, not a number.
+                    ws.Cell(6, 2).Value = CurrentOrder.OrderItems.Sum(item => item.TotalPrice).ToString("C");
 
                     // Заголовки таблицы
                     ws.Cell(8, 1).Value = "Артикул";

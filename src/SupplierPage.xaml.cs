@@ -10,11 +10,13 @@ namespace RenviRio
 {
     public partial class SupplierPage : UserControl
     {
-        private ObservableCollection<Supplier> suppliers;
+        // Empty and bound until the first load, so Add and Save work while it runs or after it fails.
+        private ObservableCollection<Supplier> suppliers = new ObservableCollection<Supplier>();
 
         public SupplierPage()
         {
             InitializeComponent();
+            SupplierDataGrid.ItemsSource = suppliers;
             LoadSuppliers();
         }
 
@@ -39,9 +41,6 @@ namespace RenviRio
             }
         }
 
-        /// <summary>
-        /// Throws if the initial load failed, because suppliers is still null then.
-        /// </summary>
         private void AddButton_Click(object sender, RoutedEventArgs e)
         {
             // Создаем нового поставщика
