@@ -57,7 +57,7 @@ namespace RenviRio
         {
             try
             {
-                var items = await DatabaseZ.GetCostItemsAsync();
+                var items = await DatabaseCostItems.GetCostItemsAsync();
                 CostItemComboBox.ItemsSource = items;
             }
             catch (Exception ex)

@@ -25,7 +25,7 @@ namespace RenviRio
             try
             {
                 // Создаем таблицу CostItems, если она не существует
-                await DatabaseZ.CreateCostItemsTableAsync();
+                await DatabaseCostItems.CreateCostItemsTableAsync();
                 LoadCategories();
                 await LoadPriceSettings();
                 await LoadCostItemsAsync();
@@ -52,7 +52,7 @@ namespace RenviRio
         {
             try
             {
-                var (markdown, discount, surcharge) = await Database2.GetPriceSettingsAsync();
+                var (markdown, discount, surcharge) = await DatabasePrices.GetPriceSettingsAsync();
                 MarkdownTextBox.Text = markdown.ToString();
                 DiscountTextBox.Text = discount.ToString();
                 SurchargeTextBox.Text = surcharge.ToString();
@@ -74,7 +74,7 @@ namespace RenviRio
                 double markdown = double.TryParse(MarkdownTextBox.Text, out double md) ? md : 0;
                 double discount = double.TryParse(DiscountTextBox.Text, out double d) ? d : 0;
                 double surcharge = double.TryParse(SurchargeTextBox.Text, out double sc) ? sc : 0;
-                await Database2.SavePriceSettingsAsync(markdown, discount, surcharge);
+                await DatabasePrices.SavePriceSettingsAsync(markdown, discount, surcharge);
             }
             catch (Exception ex)
             {
@@ -138,7 +138,7 @@ namespace RenviRio
                 // Setting the text to empty triggers TextChanged, which first saves the value as
                 // 0. The clear call then runs after that save.
                 MarkdownTextBox.Text = "";
-                await Database2.ClearPriceSettingAsync("Markdown");
+                await DatabasePrices.ClearPriceSettingAsync("Markdown");
             }
             catch (Exception ex)
             {
@@ -153,7 +153,7 @@ namespace RenviRio
                 // The same as for markdown: the TextChanged save happens before
                 // ClearPriceSettingAsync.
                 DiscountTextBox.Text = "";
-                await Database2.ClearPriceSettingAsync("Discount");
+                await DatabasePrices.ClearPriceSettingAsync("Discount");
             }
             catch (Exception ex)
             {
@@ -168,7 +168,7 @@ namespace RenviRio
                 // The same as for markdown: the TextChanged save happens before
                 // ClearPriceSettingAsync.
                 SurchargeTextBox.Text = "";
-                await Database2.ClearPriceSettingAsync("Surcharge");
+                await DatabasePrices.ClearPriceSettingAsync("Surcharge");
             }
             catch (Exception ex)
             {
@@ -179,7 +179,7 @@ namespace RenviRio
         {
             try
             {
-                var costItems = await DatabaseZ.GetCostItemsAsync();
+                var costItems = await DatabaseCostItems.GetCostItemsAsync();
                 CostItemsListBox.ItemsSource = costItems;
             }
             catch (Exception ex)
@@ -195,7 +195,7 @@ namespace RenviRio
                 string newCostItem = NewCostItemTextBox.Text?.Trim();
                 if (!string.IsNullOrWhiteSpace(newCostItem))
                 {
-                    var existingItems = await DatabaseZ.GetCostItemsAsync();
+                    var existingItems = await DatabaseCostItems.GetCostItemsAsync();
                     // This case-insensitive check reads the current items from the database, not
                     // from the list box, so it sees items added elsewhere.
                     if (existingItems.Any(c => c.Equals(newCostItem, StringComparison.OrdinalIgnoreCase)))
@@ -203,7 +203,7 @@ namespace RenviRio
                         System.Windows.MessageBox.Show("Статья затрат с таким именем уже существует.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
                     }
-                    await DatabaseZ.AddCostItemAsync(newCostItem);
+                    await DatabaseCostItems.AddCostItemAsync(newCostItem);
                     NewCostItemTextBox.Clear();
                     await LoadCostItemsAsync(); // Обновляем список
                 }
@@ -224,7 +224,7 @@ namespace RenviRio
                     MessageBoxResult result = System.Windows.MessageBox.Show($"Вы действительно хотите удалить статью затрат '{selectedCostItem}'?", "Подтверждение удаления", MessageBoxButton.YesNo, MessageBoxImage.Question);
                     if (result == MessageBoxResult.Yes)
                     {
-                        await DatabaseZ.DeleteCostItemAsync(selectedCostItem);
+                        await DatabaseCostItems.DeleteCostItemAsync(selectedCostItem);
                         await LoadCostItemsAsync(); // Обновляем список
                     }
                 }

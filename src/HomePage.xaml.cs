@@ -832,7 +832,7 @@ namespace RenviRio
 
             try
             {
-                var productSales = await Models.Database2.SearchProductsAsync(searchText);
+                var productSales = await Models.DatabasePrices.SearchProductsAsync(searchText);
                 if (productSales.Any())
                 {
                     // Обработка всех найденных товаров

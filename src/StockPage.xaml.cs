@@ -91,7 +91,7 @@ namespace RenviRio
             this.Loaded += StockPage_Loaded;
             // The handler is started without being awaited. Its errors are caught inside
             // LoadPriceSettings.
-            Database2.PriceSettingsChanged += () => _ = LoadPriceSettings();
+            DatabasePrices.PriceSettingsChanged += () => _ = LoadPriceSettings();
         }
 
         private async void StockPage_Loaded(object sender, RoutedEventArgs e)
@@ -104,7 +104,7 @@ namespace RenviRio
         {
             try
             {
-                var (markdown, discount, surcharge) = await Database2.GetPriceSettingsAsync();
+                var (markdown, discount, surcharge) = await DatabasePrices.GetPriceSettingsAsync();
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     MarkdownPercentageText.Text = $"{markdown:F2}%";
@@ -565,7 +565,7 @@ namespace RenviRio
                         string categoryName = selectedTab.Header.ToString();
                         int savedPage = _currentPage;
 
-                        await Database2.UpdateStockPriceAsync(selectedRow.Id, color);
+                        await DatabasePrices.UpdateStockPriceAsync(selectedRow.Id, color);
 
                         // Получаем актуальные данные из БД и обновляем объект в коллекции
                         var updatedRow = await Database.GetStockRowByIdAsync(selectedRow.Id);

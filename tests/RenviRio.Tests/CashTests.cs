@@ -11,14 +11,14 @@ namespace RenviRio.Tests
         [Fact]
         public async Task CostItemsAreAddedListedAndDeleted()
         {
-            await DatabaseZ.CreateCostItemsTableAsync();
-            await DatabaseZ.AddCostItemAsync("Аренда");
-            await DatabaseZ.AddCostItemAsync("Зарплата");
+            await DatabaseCostItems.CreateCostItemsTableAsync();
+            await DatabaseCostItems.AddCostItemAsync("Аренда");
+            await DatabaseCostItems.AddCostItemAsync("Зарплата");
 
-            Assert.Equal(new[] { "Аренда", "Зарплата" }, await DatabaseZ.GetCostItemsAsync());
+            Assert.Equal(new[] { "Аренда", "Зарплата" }, await DatabaseCostItems.GetCostItemsAsync());
 
-            await DatabaseZ.DeleteCostItemAsync("Аренда");
-            Assert.Equal(new[] { "Зарплата" }, await DatabaseZ.GetCostItemsAsync());
+            await DatabaseCostItems.DeleteCostItemAsync("Аренда");
+            Assert.Equal(new[] { "Зарплата" }, await DatabaseCostItems.GetCostItemsAsync());
         }
     }
 }

@@ -53,15 +53,15 @@ namespace RenviRio.Tests
             await Database.SaveStockRowAsync(Row("Кеды", "K-43", "990,00"), "Обувь");
             await Database.SaveStockRowAsync(Row("Шнурки", "K-44", "7.50"), "Обувь");
 
-            Assert.Empty(await Database2.SearchProductsAsync("K-4"));
+            Assert.Empty(await DatabasePrices.SearchProductsAsync("K-4"));
 
-            var byArticle = Assert.Single(await Database2.SearchProductsAsync("K-42"));
+            var byArticle = Assert.Single(await DatabasePrices.SearchProductsAsync("K-42"));
             Assert.Equal("Кроссовки беговые", byArticle.Name);
             Assert.Equal(1234.50m, byArticle.Price);
             Assert.Equal("пара", byArticle.Unit);
-            Assert.Equal(7.50m, Assert.Single(await Database2.SearchProductsAsync("K-44")).Price);
+            Assert.Equal(7.50m, Assert.Single(await DatabasePrices.SearchProductsAsync("K-44")).Price);
 
-            var byName = Assert.Single(await Database2.SearchProductsAsync("беговые"));
+            var byName = Assert.Single(await DatabasePrices.SearchProductsAsync("беговые"));
             Assert.Equal("K-42", byName.Article);
 
             // The save path stores an empty article as NULL; the older search reads it as null.
@@ -82,23 +82,23 @@ namespace RenviRio.Tests
         {
             var row = Row("Куртка", "J-1", "200,00");
             await Database.SaveStockRowAsync(row, "Одежда");
-            await Database2.SavePriceSettingsAsync(15, 5, 10);
+            await DatabasePrices.SavePriceSettingsAsync(15, 5, 10);
 
-            await Database2.UpdateStockPriceAsync(row.Id, "Red");
+            await DatabasePrices.UpdateStockPriceAsync(row.Id, "Red");
             var marked = await Database.GetStockRowByIdAsync(row.Id);
             Assert.Equal("170,00", marked.Property14);
             Assert.Equal(15, marked.PriceAdjustment);
 
-            await Database2.UpdateStockPriceAsync(row.Id, "Green");
+            await DatabasePrices.UpdateStockPriceAsync(row.Id, "Green");
             Assert.Equal("220,00", (await Database.GetStockRowByIdAsync(row.Id)).Property14);
 
-            await Database2.UpdateStockPriceAsync(row.Id, "#FFFFFF");
+            await DatabasePrices.UpdateStockPriceAsync(row.Id, "#FFFFFF");
             var reset = await Database.GetStockRowByIdAsync(row.Id);
             Assert.Equal("200,00", reset.Property14);
             Assert.Equal(0, reset.PriceAdjustment);
 
-            await Database2.ClearPriceSettingAsync("Markdown");
-            Assert.Equal((0d, 5d, 10d), await Database2.GetPriceSettingsAsync());
+            await DatabasePrices.ClearPriceSettingAsync("Markdown");
+            Assert.Equal((0d, 5d, 10d), await DatabasePrices.GetPriceSettingsAsync());
         }
 
         [Fact]

@@ -11,7 +11,7 @@ namespace RenviRio.Models
     /// All members open their own SQLite connection per call, so no connection is shared between
     /// calls or threads.
     /// </summary>
-    public static class Database2
+    public static class DatabasePrices
     {
         /// <summary>
         /// Read on every use, so a change to App.ConnectionString takes effect on the next call.

@@ -8,7 +8,7 @@ namespace RenviRio.Models
     /// Cost items (статьи расходов) in CostItems(Id, Name), which DatabaseCash joins by Id and
     /// selects by Name. Every member opens its own connection.
     /// </summary>
-    public static class DatabaseZ
+    public static class DatabaseCostItems
     {
         private static string ConnectionString => App.ConnectionString;
 
