@@ -92,7 +92,7 @@ public class UserRepository
         }
     }
 
-public async Task<bool> ValidateUserAsync(string username, string password)
+    public async Task<bool> ValidateUserAsync(string username, string password)
     {
         try
         {

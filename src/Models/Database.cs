@@ -457,12 +457,12 @@ namespace RenviRio.Models
                     }
 
                     var deleteCategoryQuery = "DELETE FROM Categories WHERE Name = $name";
-                    using (var stockCommand = connection.CreateCommand())
+                    using (var categoryCommand = connection.CreateCommand())
                     {
-                        stockCommand.Transaction = transaction;
-                        stockCommand.CommandText = deleteCategoryQuery;
-                        stockCommand.Parameters.AddWithValue("$name", name);
-                        var catDeleted = await stockCommand.ExecuteNonQueryAsync();
+                        categoryCommand.Transaction = transaction;
+                        categoryCommand.CommandText = deleteCategoryQuery;
+                        categoryCommand.Parameters.AddWithValue("$name", name);
+                        var catDeleted = await categoryCommand.ExecuteNonQueryAsync();
                         Console.WriteLine($"Deleted {catDeleted} categories '{name}'.");
                     }
 

@@ -135,8 +135,8 @@ namespace RenviRio.Models
                                 throw;
                             }
                         }
-                        // An empty result is treated like a failure to read and retried, so an
-                        // empty table costs 4 waits of 2 seconds before returning an empty list.
+                        // An empty result is read again, with no wait, up to five reads in all
+                        // before an empty list is returned.
                         if (transactions.Count > 0)
                         {
                             return transactions; 

@@ -270,7 +270,6 @@ namespace RenviRio.Models
                     if (await reader.ReadAsync())
                     {
                         basePrice = GetDecimalValue(reader, "Property13");
-                        var priceAdjustment = GetDecimalValue(reader, "PriceAdjustment");
                     }
                 }
 
