@@ -1154,10 +1154,10 @@ namespace RenviRio
                             decimal profit = product.Total - (stockInfo.PurchasePrice * (product.Quantity ?? 0));
 
                             // Расчёт суммы скидки по позиции
-                            decimal discount_per_unit = product.Discount > 0 ? (stockInfo.SalePrice * product.Discount / 100) * (product.Quantity ?? 1) : 0;
+                            decimal lineDiscount = product.Discount > 0 ? (stockInfo.SalePrice * product.Discount / 100) * (product.Quantity ?? 1) : 0;
 
                             // Расчёт наценки (разница между розничной ценой и ценой закупки)
-                            decimal markup_per_unit = stockInfo.SalePrice - stockInfo.PurchasePrice; // Наценка
+                            decimal markupPerUnit = stockInfo.SalePrice - stockInfo.PurchasePrice; // Наценка
 
                             var debtRecord = new Debt
                             {
@@ -1175,8 +1175,8 @@ namespace RenviRio
                                 Quantity = product.Quantity ?? 0,
                                 Price = stockInfo.SalePrice,
                                 DiscountPercent = product.Discount, // Процент скидки из ProductsDataGrid
-                                Markdown = discount_per_unit, // Скидка
-                                Markup = markup_per_unit, // Наценка
+                                Markdown = lineDiscount, // Скидка
+                                Markup = markupPerUnit, // Наценка
                                 TotalAmount = product.Total,
                                 PurchasePrice = stockInfo.PurchasePrice, // Закупочная цена
                                 Margin = margin,
@@ -2152,10 +2152,10 @@ namespace RenviRio
             string clientName = selectedOrganization?.Name;
 
             // Преобразуем products в список Models.ProductNew
-            var productDict = new List<Models.ProductNew>();
+            var invoiceProducts = new List<Models.ProductNew>();
             foreach (var product in products)
             {
-                productDict.Add(new Models.ProductNew 
+                invoiceProducts.Add(new Models.ProductNew 
                     {
                     Article = product.Article, 
                     Name = product.Name, 
@@ -2170,7 +2170,7 @@ namespace RenviRio
             string connectionString = Models.DatabaseSales.GetConnection().ConnectionString;
 
             // Создаём и открываем окно Счет (InvoicesBills) с параметрами счёта
-            var invoiceWindow = new InvoiceBillWindow(clientName, productDict, selectedOrganization, connectionString, lastSaleNumber+1);
+            var invoiceWindow = new InvoiceBillWindow(clientName, invoiceProducts, selectedOrganization, connectionString, lastSaleNumber+1);
             invoiceWindow.ShowDialog();
         }
     }

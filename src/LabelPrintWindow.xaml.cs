@@ -116,7 +116,7 @@ namespace RenviRio
                         // The row is reset per column so that A, B and C all start at row 1 and
                         // their labels line up side by side.
                         row = 1;
-                        for (int etiquetteNumber = 0; etiquetteNumber < 9; etiquetteNumber++)
+                        for (int labelNumber = 0; labelNumber < 9; labelNumber++)
                         {
                             // Определяем строки для двух ячеек (объединённых по вертикали)
                             int topRow = row;
