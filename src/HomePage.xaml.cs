@@ -1184,7 +1184,7 @@ namespace RenviRio
                                 SaleMonth = DateTime.Now.Month,
                                 SaleYear = DateTime.Now.Year,
                                 User = _currentUser,
-                                DeliveryAddress = string.IsNullOrWhiteSpace(deliveryAddress) ? (string)null : deliveryAddress,
+                                DeliveryAddress = string.IsNullOrWhiteSpace(deliveryAddress) ? null : deliveryAddress,
                                 ClientName = clientName,
                                 ClientPhoneNumber = clientPhone
                             };
@@ -1800,7 +1800,6 @@ namespace RenviRio
             // LoadLastSaleNumberAsync reads only Sales and Debts, but preorders also write to
             // Sales, so the next number moves past this one.
             int salesN = lastSaleNumber + 1;
-            decimal finalTotal = totalSum;
             int totalQuantity = 0;
 
             // Запись предзаказа в одной транзакции
@@ -1865,7 +1864,7 @@ namespace RenviRio
                         cmd.Parameters.AddWithValue("$clientname", clientName ?? (object)DBNull.Value);
                         cmd.Parameters.AddWithValue("$clientphone", clientPhone ?? (object)DBNull.Value);
                         cmd.Parameters.AddWithValue("$status", status);
-                        cmd.Parameters.AddWithValue("$totalamount", finalTotal);
+                        cmd.Parameters.AddWithValue("$totalamount", totalSum);
                         await cmd.ExecuteNonQueryAsync();
                     }
 
@@ -1989,7 +1988,7 @@ namespace RenviRio
                     ClearOrganizationFields();
                     UpdateGrandTotal();
                     string timestamp = DateTime.Now.ToString("dd.MM.yyyy HH:mm");
-                    AppendSystemMessage($"[{timestamp}] Предзаказ №{salesN} успешно оформлен. Сумма: {finalTotal:N2}. Товаров: {totalQuantity}.");
+                    AppendSystemMessage($"[{timestamp}] Предзаказ №{salesN} успешно оформлен. Сумма: {totalSum:N2}. Товаров: {totalQuantity}.");
                 }
                 catch (Exception ex)
                 {

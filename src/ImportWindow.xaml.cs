@@ -273,7 +273,7 @@ namespace RenviRio
                     var wbDoc = XDocument.Load(stream);
                     XNamespace ns = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
                     return wbDoc.Descendants(ns + "sheet")
-                                .Select(s => (string?)s.Attribute("name")?.Value)
+                                .Select(s => s.Attribute("name")?.Value)
                                 .Where(n => !string.IsNullOrEmpty(n))
                                 .Select(n => n!)
                                 .ToList();
