@@ -1154,10 +1154,10 @@ namespace RenviRio
                             decimal profit = product.Total - (stockInfo.PurchasePrice * (product.Quantity ?? 0));
 
                             // Расчёт суммы скидки по позиции
-                            decimal discount_per_unit = product.Discount > 0 ? (stockInfo.SalePrice * product.Discount / 100) * (product.Quantity ?? 1) : 0;
+                            decimal lineDiscount = product.Discount > 0 ? (stockInfo.SalePrice * product.Discount / 100) * (product.Quantity ?? 1) : 0;
 
                             // Расчёт наценки (разница между розничной ценой и ценой закупки)
-                            decimal markup_per_unit = stockInfo.SalePrice - stockInfo.PurchasePrice; // Наценка
+                            decimal markupPerUnit = stockInfo.SalePrice - stockInfo.PurchasePrice; // Наценка
 
                             var debtRecord = new Debt
                             {
@@ -1175,8 +1175,8 @@ namespace RenviRio
                                 Quantity = product.Quantity ?? 0,
                                 Price = stockInfo.SalePrice,
                                 DiscountPercent = product.Discount, // Процент скидки из ProductsDataGrid
-                                Markdown = discount_per_unit, // Скидка
-                                Markup = markup_per_unit, // Наценка
+                                Markdown = lineDiscount, // Скидка
+                                Markup = markupPerUnit, // Наценка
                                 TotalAmount = product.Total,
                                 PurchasePrice = stockInfo.PurchasePrice, // Закупочная цена
                                 Margin = margin,
@@ -1184,7 +1184,7 @@ namespace RenviRio
                                 SaleMonth = DateTime.Now.Month,
                                 SaleYear = DateTime.Now.Year,
                                 User = _currentUser,
-                                DeliveryAddress = string.IsNullOrWhiteSpace(deliveryAddress) ? (string)null : deliveryAddress,
+                                DeliveryAddress = string.IsNullOrWhiteSpace(deliveryAddress) ? null : deliveryAddress,
                                 ClientName = clientName,
                                 ClientPhoneNumber = clientPhone
                             };
@@ -1800,7 +1800,6 @@ namespace RenviRio
             // LoadLastSaleNumberAsync reads only Sales and Debts, but preorders also write to
             // Sales, so the next number moves past this one.
             int salesN = lastSaleNumber + 1;
-            decimal finalTotal = totalSum;
             int totalQuantity = 0;
 
             // Запись предзаказа в одной транзакции
@@ -1865,7 +1864,7 @@ namespace RenviRio
                         cmd.Parameters.AddWithValue("$clientname", clientName ?? (object)DBNull.Value);
                         cmd.Parameters.AddWithValue("$clientphone", clientPhone ?? (object)DBNull.Value);
                         cmd.Parameters.AddWithValue("$status", status);
-                        cmd.Parameters.AddWithValue("$totalamount", finalTotal);
+                        cmd.Parameters.AddWithValue("$totalamount", totalSum);
                         await cmd.ExecuteNonQueryAsync();
                     }
 
@@ -1989,7 +1988,7 @@ namespace RenviRio
                     ClearOrganizationFields();
                     UpdateGrandTotal();
                     string timestamp = DateTime.Now.ToString("dd.MM.yyyy HH:mm");
-                    AppendSystemMessage($"[{timestamp}] Предзаказ №{salesN} успешно оформлен. Сумма: {finalTotal:N2}. Товаров: {totalQuantity}.");
+                    AppendSystemMessage($"[{timestamp}] Предзаказ №{salesN} успешно оформлен. Сумма: {totalSum:N2}. Товаров: {totalQuantity}.");
                 }
                 catch (Exception ex)
                 {
@@ -2152,10 +2151,10 @@ namespace RenviRio
             string clientName = selectedOrganization?.Name;
 
             // Преобразуем products в список Models.ProductNew
-            var productDict = new List<Models.ProductNew>();
+            var invoiceProducts = new List<Models.ProductNew>();
             foreach (var product in products)
             {
-                productDict.Add(new Models.ProductNew 
+                invoiceProducts.Add(new Models.ProductNew 
                     {
                     Article = product.Article, 
                     Name = product.Name, 
@@ -2170,7 +2169,7 @@ namespace RenviRio
             string connectionString = Models.DatabaseSales.GetConnection().ConnectionString;
 
             // Создаём и открываем окно Счет (InvoicesBills) с параметрами счёта
-            var invoiceWindow = new InvoiceBillWindow(clientName, productDict, selectedOrganization, connectionString, lastSaleNumber+1);
+            var invoiceWindow = new InvoiceBillWindow(clientName, invoiceProducts, selectedOrganization, connectionString, lastSaleNumber+1);
             invoiceWindow.ShowDialog();
         }
     }
