@@ -105,7 +105,7 @@ namespace RenviRio
             TotalTextBlock.Text = $"Итог: {total:F2}";
         }
 
-        private async void LoadButton_Click(object sender, RoutedEventArgs e)
+        private async void AddButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
