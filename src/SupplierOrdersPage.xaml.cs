@@ -140,7 +140,7 @@ namespace RenviRio
             CancelOrderCommand = new RelayCommand(CancelOrder, CanExecuteAction);
             AddProductCommand = new RelayCommand(AddProduct, CanAddProduct);
             ViewOrderCommand = new RelayCommand(ViewOrder);
-            DeleteOrderCommand = new RelayCommand(DeleteOrder, CanExecuteExport);
+            DeleteOrderCommand = new RelayCommand(DeleteOrder, CanDeleteOrder);
             EditOrderCommand = new RelayCommand(EditOrder, CanEditOrder);
 
             // The loads run one after another because each opens its own connection and fills a
@@ -743,14 +743,14 @@ namespace RenviRio
         }
 
         /// <summary>
-        /// Editing acts on the single order ticked with IsSelectedForExport, not on the grid's row
+        /// Editing acts on the single order ticked with IsChecked, not on the grid's row
         /// selection, which DataGrid_SelectionChanged always clears.
         /// </summary>
         private void EditOrder(object parameter)
         {
             try
             {
-                var selectedOrders = Orders.Where(o => o.IsSelectedForExport).ToList();
+                var selectedOrders = Orders.Where(o => o.IsChecked).ToList();
                 if (selectedOrders.Count != 1)
                 {
                     MessageBox.Show("Выберите ровно одну заявку для редактирования.", "Предупреждение", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -802,7 +802,7 @@ namespace RenviRio
         {
             try
             {
-                var selectedOrders = Orders.Where(o => o.IsSelectedForExport).ToList();
+                var selectedOrders = Orders.Where(o => o.IsChecked).ToList();
                 if (!selectedOrders.Any())
                 {
                     MessageBox.Show("Выберите хотя бы одну заявку для удаления.", "Предупреждение", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -896,16 +896,16 @@ namespace RenviRio
         /// only being viewed.
         /// </summary>
         private bool CanExecuteAction(object parameter) => IsEditingOrder && !IsViewingOnly;
-        private bool CanEditOrder(object parameter) => Orders.Count(o => o.IsSelectedForExport) == 1;
+        private bool CanEditOrder(object parameter) => Orders.Count(o => o.IsChecked) == 1;
         /// <summary>
         /// Enables Delete when at least one order is ticked.
         /// </summary>
-        private bool CanExecuteExport(object parameter) => Orders.Any(o => o.IsSelectedForExport);
+        private bool CanDeleteOrder(object parameter) => Orders.Any(o => o.IsChecked);
         private bool CanAddProduct(object parameter) => FilteredProducts.Any(p => p.IsSelected) && IsEditingOrder && !IsViewingOnly;
 
         /// <summary>
         /// Row selection is cleared immediately on every change. Orders are chosen only through
-        /// their IsSelectedForExport flag, which drives Edit and Delete.
+        /// their IsChecked flag, which drives Edit and Delete.
         /// </summary>
         private void DataGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -998,7 +998,7 @@ namespace RenviRio
             public string ContractNumber { get; set; }
             public Supplier SelectedSupplier { get; set; }
             public ObservableCollection<OrderItem> OrderItems { get; set; }
-            public bool IsSelectedForExport { get; set; }
+            public bool IsChecked { get; set; }
         }
 
         public class OrderItem : INotifyPropertyChanged
