@@ -231,7 +231,7 @@ namespace RenviRio
             {
                 // Thousands are feminine in Russian ("двадцать одна тысяча"), spelled as in the
                 // delivery note.
-                result += DeliveryNoteWindow.ThousandsToText(amountInt / 1000);
+                result += DeliveryNoteGenerator.ThousandsToText(amountInt / 1000);
                 amountInt %= 1000;
             }
 
@@ -978,8 +978,8 @@ namespace RenviRio
             {
                 // The sale number was stored as a string and is parsed back to the int it came
                 // from. The delivery note reuses this window's progress bar.
-                var deliveryNoteWindow = new DeliveryNoteWindow(CompanyName, Products, SelectedOrganization, _connectionString, int.Parse(_saleNumber));
-                deliveryNoteWindow.CreateDeliveryNote(ProgressBar);
+                var deliveryNoteGenerator = new DeliveryNoteGenerator(CompanyName, Products, SelectedOrganization, _connectionString, int.Parse(_saleNumber));
+                deliveryNoteGenerator.CreateDeliveryNote(ProgressBar);
             }
             catch (Exception ex)
             {

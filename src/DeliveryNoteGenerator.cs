@@ -16,7 +16,7 @@ using System.Windows.Threading;
 
 namespace RenviRio
 {
-    public class DeliveryNoteWindow : INotifyPropertyChanged
+    public class DeliveryNoteGenerator : INotifyPropertyChanged
     {
         // Поля класса
         private readonly string _connectionString;
@@ -52,7 +52,7 @@ namespace RenviRio
         }
 
         // Конструктор
-        public DeliveryNoteWindow(string companyName, IEnumerable<ProductNew> products, object selectedOrganization, string connectionString, int salesNumber)
+        public DeliveryNoteGenerator(string companyName, IEnumerable<ProductNew> products, object selectedOrganization, string connectionString, int salesNumber)
         {
             _connectionString = connectionString;
             _saleNumber = salesNumber.ToString();
