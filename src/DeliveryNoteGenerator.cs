@@ -347,7 +347,7 @@ namespace RenviRio
                             worksheet.Cell($"AF{row}").Style.NumberFormat.Format = "#,##0.00";
 
                             // Сумма с НДС (AL:AQ)
-                            decimal costWithVat = (decimal)product.Quantity * product.Price;
+                            decimal costWithVat = product.Quantity * product.Price;
                             worksheet.Range($"AL{row}:AQ{row}").Merge();
 
                             // НДС (AR:AW)
@@ -385,9 +385,7 @@ namespace RenviRio
 
                         // Итоговая строка
                         int totalRowIndex = firstProductRow + 1 + productsList.Count;
-                        // Fractional quantities are summed first and then truncated, e.g. 1.5 +
-                        // 1.5 gives 3.
-                        int totalQuantity = (int)productsList.Sum(p => p.Quantity);
+                        int totalQuantity = productsList.Sum(p => p.Quantity);
                         worksheet.Cell($"W{totalRowIndex}").Value = totalQuantity;
                         worksheet.Cell($"W{totalRowIndex}").Style.Font.Bold = true;
                         worksheet.Cell($"W{totalRowIndex}").Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
@@ -409,7 +407,7 @@ namespace RenviRio
 
                         var costRange = worksheet.Range($"AE{footerRowIndex}:AW{footerRowIndex}");
                         costRange.Merge();
-                        decimal totalCost = productsList.Sum(p => (decimal)p.Quantity * p.Price);
+                        decimal totalCost = productsList.Sum(p => p.Quantity * p.Price);
                         costRange.Cell(1, 1).Value = ConvertNumberToText(totalCost);
                         costRange.Cell(1, 1).Style.Font.Bold = true;
                         costRange.Cell(1, 1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Justify;

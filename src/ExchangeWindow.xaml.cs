@@ -213,8 +213,8 @@ namespace RenviRio
             if (value is decimal d) return d;
             if (value is double dbl) return (decimal)dbl;
             if (value is float flt) return (decimal)flt;
-            if (value is long lng) return (decimal)lng;
-            if (value is int intg) return (decimal)intg;
+            if (value is long lng) return lng;
+            if (value is int intg) return intg;
             if (decimal.TryParse(value.ToString(), out var parsed)) return parsed;
             return 0;
         }
