@@ -454,7 +454,6 @@ namespace RenviRio
 
             IsLoading = true;
             _reloadPending = false;
-            var stopwatch = System.Diagnostics.Stopwatch.StartNew();
 
             try
             {
@@ -511,7 +510,6 @@ namespace RenviRio
             finally
             {
                 IsLoading = false;
-                stopwatch.Stop();
             }
             if (_reloadPending && !cancellationToken.IsCancellationRequested)
                 await LoadDebtsAsync();

@@ -172,7 +172,6 @@ namespace RenviRio
                 using var command = connection.CreateCommand();
                 command.CommandText = query;
                 using var reader = await command.ExecuteReaderAsync();
-                int rowCount = 0;
                 while (await reader.ReadAsync())
                 {
                     var price = SafeGetDecimal(reader, "Price");
@@ -187,7 +186,6 @@ namespace RenviRio
                         Size = reader.IsDBNull(reader.GetOrdinal("Size")) ? "" : reader.GetString("Size"),
                         Color = reader.IsDBNull(reader.GetOrdinal("Color")) ? "" : reader.GetString("Color")
                     });
-                    rowCount++;
                 }
                 UpdateFilteredProducts();
                 OnPropertyChanged(nameof(FilteredProducts));

@@ -238,8 +238,7 @@ namespace RenviRio
                                     command.Parameters.AddWithValue("$SalesN", _sale.SalesN);
                                     command.Parameters.AddWithValue("$Article", _sale.Article);
                                     command.Parameters.AddWithValue("$SaleDate", _sale.SaleDate.ToString("yyyy-MM-dd"));
-                                    TimeSpan saleTime = _sale.SaleTime;
-                                    command.Parameters.AddWithValue("$SaleTime", saleTime.ToString(@"hh\:mm\:ss"));
+                                    command.Parameters.AddWithValue("$SaleTime", _sale.SaleTime.ToString(@"hh\:mm\:ss"));
                                     int rowsAffected = await command.ExecuteNonQueryAsync();
                                     if (rowsAffected == 0)
                                     {
@@ -260,8 +259,7 @@ namespace RenviRio
                                     command.Parameters.AddWithValue("$SalesN", _sale.SalesN);
                                     command.Parameters.AddWithValue("$Article", _sale.Article);
                                     command.Parameters.AddWithValue("$SaleDate", _sale.SaleDate.ToString("yyyy-MM-dd"));
-                                    TimeSpan saleTime = _sale.SaleTime;
-                                    command.Parameters.AddWithValue("$SaleTime", saleTime.ToString(@"hh\:mm\:ss"));
+                                    command.Parameters.AddWithValue("$SaleTime", _sale.SaleTime.ToString(@"hh\:mm\:ss"));
                                     int rowsAffected = await command.ExecuteNonQueryAsync();
                                     if (rowsAffected == 0)
                                     {

@@ -318,7 +318,6 @@ namespace RenviRio
             IsLoading = true;
             _pendingIgnoreSelectedDate = null;
 
-            var stopwatch = Stopwatch.StartNew();
             try
             {
                 // Any earlier token source is cancelled and replaced before querying; because of
@@ -467,7 +466,6 @@ namespace RenviRio
                 // Runs on success, failure and cancellation alike, otherwise every later load
                 // would be refused by the guard at the top.
                 IsLoading = false;
-                stopwatch.Stop();
             }
             if (_pendingIgnoreSelectedDate is bool pending && !cancellationToken.IsCancellationRequested)
                 await LoadSalesAsync(pending);
