@@ -246,11 +246,11 @@ namespace RenviRio
             decimal returnAmount = ReturnAmount;
             // Positive means the client pays more, negative means money goes back. For example new
             // 400.00 and return 300.00 give 100.00 to pay.
-            decimal newAmount = NewAmount - returnAmount;
-            ExchangeSummary = newAmount > 0
-                ? $"К доплате: {newAmount:F2} "
-                : newAmount < 0
-                    ? $"К возврату: {-newAmount:F2} "
+            decimal difference = NewAmount - returnAmount;
+            ExchangeSummary = difference > 0
+                ? $"К доплате: {difference:F2} "
+                : difference < 0
+                    ? $"К возврату: {-difference:F2} "
                     : "Сумма обмена равна, доплата не требуется.";
         }
 
