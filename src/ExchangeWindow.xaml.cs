@@ -172,7 +172,6 @@ namespace RenviRio
                 using var command = connection.CreateCommand();
                 command.CommandText = query;
                 using var reader = await command.ExecuteReaderAsync();
-                int rowCount = 0;
                 while (await reader.ReadAsync())
                 {
                     var price = SafeGetDecimal(reader, "Price");
@@ -187,7 +186,6 @@ namespace RenviRio
                         Size = reader.IsDBNull(reader.GetOrdinal("Size")) ? "" : reader.GetString("Size"),
                         Color = reader.IsDBNull(reader.GetOrdinal("Color")) ? "" : reader.GetString("Color")
                     });
-                    rowCount++;
                 }
                 UpdateFilteredProducts();
                 OnPropertyChanged(nameof(FilteredProducts));
@@ -213,8 +211,8 @@ namespace RenviRio
             if (value is decimal d) return d;
             if (value is double dbl) return (decimal)dbl;
             if (value is float flt) return (decimal)flt;
-            if (value is long lng) return (decimal)lng;
-            if (value is int intg) return (decimal)intg;
+            if (value is long lng) return lng;
+            if (value is int intg) return intg;
             if (decimal.TryParse(value.ToString(), out var parsed)) return parsed;
             return 0;
         }
@@ -248,11 +246,11 @@ namespace RenviRio
             decimal returnAmount = ReturnAmount;
             // Positive means the client pays more, negative means money goes back. For example new
             // 400.00 and return 300.00 give 100.00 to pay.
-            decimal newAmount = NewAmount - returnAmount;
-            ExchangeSummary = newAmount > 0
-                ? $"К доплате: {newAmount:F2} "
-                : newAmount < 0
-                    ? $"К возврату: {-newAmount:F2} "
+            decimal difference = NewAmount - returnAmount;
+            ExchangeSummary = difference > 0
+                ? $"К доплате: {difference:F2} "
+                : difference < 0
+                    ? $"К возврату: {-difference:F2} "
                     : "Сумма обмена равна, доплата не требуется.";
         }
 
