@@ -90,7 +90,6 @@ namespace RenviRio
             {
                 ShowProgressOverlay("Подготовка к экспорту...");
 
-                var stopwatch = Stopwatch.StartNew();
                 // The file takes the name typed in FileNameTextBox, in the temp folder.
                 string outputPath = Path.Combine(Path.GetTempPath(), $"{FileNameTextBox.Text}.xlsx");
 
@@ -232,8 +231,6 @@ namespace RenviRio
                         System.Windows.MessageBox.Show("Экспорт завершён. Файл открыт в Excel. Заказчик может указать количество и сохранить файл вручную.", "Успех", MessageBoxButton.OK, MessageBoxImage.Information);
                     });
                 }
-
-                stopwatch.Stop();
             }
             catch (Exception ex)
             {
